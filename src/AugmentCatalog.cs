@@ -147,5 +147,19 @@ namespace TabsTeamfightTactics.Next
             }
             return selectedGroup.Take(3).Select(a => a.Id).ToList();
         }
+
+        /// <summary>
+        /// The gold roll gives two different faction hearts, drawn only from factions when it is
+        /// given. The prismatic roll gives five faction or class hearts, and the same heart may come
+        /// more than once. An empty pool gives nothing.
+        /// </summary>
+        public static List<string> RollHearts(Random random, bool prismatic, ICollection<string> factions)
+        {
+            var pool = HeartFactions.Where(key => factions == null || factions.Contains(key)).ToList();
+            if (prismatic) pool.AddRange(ClassRules.Keys);
+            if (pool.Count == 0) return new List<string>();
+            if (prismatic) return Enumerable.Range(0, 5).Select(i => pool[random.Next(pool.Count)]).ToList();
+            return pool.OrderBy(key => random.Next()).Take(2).ToList();
+        }
     }
 }

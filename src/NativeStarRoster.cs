@@ -8,9 +8,6 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using TabsTeamfightTactics.Next.Data;
-using TabsTeamfightTactics.Next.Ui;
-using TacticsHud = TabsTeamfightTactics.Next.Ui.TacticsHUD;
 
 namespace TabsTeamfightTactics.Next {
   [HarmonyPatch]

@@ -960,7 +960,7 @@ namespace TabsTeamfightTactics.Next {
             return badge;
         }
 
-        void CardOutline(GameObject card, Color color) { Outline outline = card.AddComponent<Outline>(); outline.effectColor = color; outline.effectDistance = new Vector2(1, -1); outline.useGraphicAlpha = false; }
+        void CardOutline(GameObject card, Color color) { UnityEngine.UI.Outline outline = card.AddComponent<UnityEngine.UI.Outline>(); outline.effectColor = color; outline.effectDistance = new Vector2(1, -1); outline.useGraphicAlpha = false; }
         void UnitCardFrame(Transform parent, Vector2 size, Color color, bool edges = true, int stars = 1, bool shop = false) {
             // The button's own image is cleared and the frame becomes the target graphic, so hover
             // and press tint the artwork.

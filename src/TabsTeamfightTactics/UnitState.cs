@@ -3,6 +3,7 @@ using Landfall.TABC;
 using Landfall.TABS;
 using UnityEngine;
 using UnityEngine.UI;
+using TabsTeamfightTactics.Next;
 
 namespace TabsTeamfightTactics
 {
