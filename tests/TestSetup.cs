@@ -16,6 +16,15 @@ internal static class TestSetup
             TabsTeamfightTactics.Next.MainPlugin.Log = new BepInEx.Logging.ManualLogSource("tests");
     }
 
+    /// <summary>
+    /// The game started afresh with the plug-in loaded and an empty save folder of its own.
+    /// </summary>
+    internal static Host.Player Play()
+    {
+        Environment.SetEnvironmentVariable("TABS_TFT_DATA", NewTempFolder());
+        return Host.Player.Start();
+    }
+
     internal static string NewTempFolder()
     {
         string path = Path.Combine(Path.GetTempPath(), "tabs-tft-tests-" + Guid.NewGuid().ToString("N"));
