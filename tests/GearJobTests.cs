@@ -113,7 +113,9 @@ public class GearJobTests
         Assert.Contains("Blue 吹箭手 ★★★ at (-5, 0) health 415/415 [剑]", screen);
 
         // The equipped card is sold from its own entry; its sword goes back to the bench.
+        var card = run.Roster.Single(c => c.Stars == 3).Token;
         player.Do("click 出售");
+        player.Do("click 部落");
         Assert.Contains("3星 · 已装备", player.Screen());
         var gold = run.Gold;
         player.Do("click 已装备");
@@ -121,7 +123,7 @@ public class GearJobTests
         screen = player.Screen();
         Assert.Contains("[剑 伤害 +5%]", screen);
         Assert.DoesNotContain("Blue 吹箭手", screen);
-        Assert.Empty(run.Roster);
+        Assert.DoesNotContain(run.Roster, c => c.Token == card);
         Assert.Equal(gold + Rules.SalePrice(1, 3), run.Gold);
     }
 
