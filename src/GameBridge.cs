@@ -108,6 +108,9 @@ namespace TabsTeamfightTactics.Next
             var button = menuButton.GetComponent<Button>();
             button.onClick = new Button.ButtonClickedEvent();
             button.onClick.AddListener(controller.OpenMode);
+            // Back from an encounter the mode menu is still open over this fresh menu, whose
+            // navigation starts on.
+            if (controller.MenuOpen) MainMenuButtons.Instance.DisableNavigation();
         }
 
         /// <summary>
