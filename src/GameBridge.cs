@@ -235,12 +235,25 @@ namespace TabsTeamfightTactics.Next
                 finally { pendingCard = null; }
             }
             formation.Clear();
+            HookEscapeMenu();
             RefreshAllowed();
             RefreshGold();
             RefreshPopulation();
             loading = false; placementPending = false; ready = true;
             controller.PlacementReady();
             controller.UpdateHud();
+        }
+
+        /// <summary>
+        /// The escape menu's "Main menu" leaves the encounter through the controller, so the board
+        /// is recovered and saved and the mode menu opens again on the main menu.
+        /// </summary>
+        void HookEscapeMenu()
+        {
+            var button = EscapeMenu.Instance == null ? null : EscapeMenu.Instance.GetComponentsInChildren<Button>(true).FirstOrDefault(b => b.name == "MainMenuButton");
+            if (button == null) return;
+            button.onClick = new Button.ButtonClickedEvent();
+            button.onClick.AddListener(controller.CloseMode);
         }
 
         /// <summary>
