@@ -164,7 +164,7 @@ namespace TabsTeamfightTactics.Next
                 if (!GameDatabase.Ready) throw new System.InvalidOperationException("原版战役尚未加载，请返回后重试。");
                 // The previous run is archived before the new one is built.
                 RunStore.Archive();
-                Run = new RunData();
+                Run = new RunData { EncounterRulesVersion = 47 };
                 // Three starting 1-cost units; a failed draw aborts the start with an exception.
                 for (var i = 0; i < 3; i++)
                 {
