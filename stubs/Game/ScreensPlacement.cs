@@ -151,7 +151,7 @@ namespace Landfall.TABS
                 var faction = Factions[i];
                 var button = ScreenUi.Button("FactionButton", transform, Localizer.GetSinglePhrase(faction.Entity.Name), new Vector2(0f, 1f),
                     new Vector2(10 + i * 110, -6), new Vector2(104, 50), () => PlacementUI.Instance.SelectFaction(faction));
-                button.GetComponentInChildren<TMP_Text>().fontSize = 20;
+                button.GetComponentsInChildren<TMP_Text>(true)[0].fontSize = 20;
                 m_buttons.Add(button.gameObject);
             }
             m_edit.SetActive(allowEdit);
