@@ -421,7 +421,8 @@ namespace TabsTeamfightTactics.Next
         public void RefreshRoster()
         {
             var ui = PlacementUI.Instance;
-            if (ui == null || Run == null) return;
+            // Nothing to do while the placement screen is hidden behind a fight or its result.
+            if (ui == null || Run == null || !ui.gameObject.activeInHierarchy) return;
             var signature = string.Join(";", Run.Roster.Where(c => c.Count > 0).Select(c => c.UnitId + "@" + c.Stars).Distinct().OrderBy(k => k));
             if (signature != ownedSignature) { ownedSignature = signature; ui.Refresh(); }
             foreach (var button in ui.GetComponentsInChildren<UnitButton>(false))

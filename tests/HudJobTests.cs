@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using HarmonyLib;
 using Landfall.TABS;
 using TabsTeamfightTactics.Next;
@@ -158,7 +160,7 @@ public class HudJobTests
     }
 
     [Fact]
-    public void OtherLanguage_TheHudsTextsComeThroughTheGamesTables_AndTheFontFollows()
+    public void OtherLanguage_TheHudsTextsComeThroughTheCatalogAndTheGamesTables_AndTheFontFollows()
     {
         var player = Start();
         var locale = AccessTools.Field(typeof(Localizer), "m_locale");
@@ -171,8 +173,8 @@ public class HudJobTests
             var english = Localizer.GetLanguage(Localizer.Language.LANG_EN_US);
             foreach (var offer in player.Plugin.Controller.Run.Shop)
                 Assert.Contains("★ " + english[GameDatabase.Find(offer.UnitId).Blueprint.Entity.Name] + " ", screen);
-            // Outside Chinese the level reads "等级 N", a text the tables do not hold.
-            Assert.Contains(" | 等级 1 | 0/3 | ", screen);
+            // The HUD's own texts come from the plug-in's catalog.
+            Assert.Contains("Run/Shop: 0 | HP: 100 | Level 1 | 0/3 | (Buy XP 4) | (Reroll 2) | (Lock shop) | (Sell)", screen);
             Assert.All(GameObject.Find("Teamfight Tactics HUD").GetComponentsInChildren<TextMeshProUGUI>(true),
                 text => Assert.Same(Localizer.GetCurrentFont(0), text.font));
         }
@@ -229,7 +231,32 @@ public class HudJobTests
         finally { Console.SetOut(console); }
         Assert.DoesNotContain("[Exception]", log.ToString());
         Assert.DoesNotContain("Outline: mesh without normals", log.ToString());
-        // The other UI mod is not loaded, so nothing of it is patched.
+    }
+
+    [Fact]
+    public void OtherUiMod_IsPatchedOnlyOnceItsTypesAreLoaded()
+    {
+        TestSetup.Play();
         Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), method => method.DeclaringType.Namespace == "UCU");
+        // A stand-in for the other mod: UCU.StartUp.ABUI() and UCU.Main.MoveTo(bool Bool) with its UI fields.
+        var module = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("UCU"), AssemblyBuilderAccess.Run).DefineDynamicModule("UCU");
+        var startup = module.DefineType("UCU.StartUp", TypeAttributes.Public);
+        startup.DefineMethod("ABUI", MethodAttributes.Public | MethodAttributes.Static, typeof(void), Type.EmptyTypes).GetILGenerator().Emit(OpCodes.Ret);
+        var main = module.DefineType("UCU.Main", TypeAttributes.Public);
+        main.DefineField("UI", typeof(Transform), FieldAttributes.Public);
+        main.DefineField("Minbutton", typeof(RectTransform), FieldAttributes.Public);
+        var move = main.DefineMethod("MoveTo", MethodAttributes.Public, typeof(void), new[] { typeof(bool) });
+        move.DefineParameter(1, ParameterAttributes.None, "Bool");
+        move.GetILGenerator().Emit(OpCodes.Ret);
+        var abui = startup.CreateType().GetMethod("ABUI");
+        var moveTo = main.CreateType().GetMethod("MoveTo");
+        var log = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(log);
+        try { TestSetup.Play(); }
+        finally { Console.SetOut(console); }
+        Assert.Contains(MainPlugin.PluginId, Harmony.GetPatchInfo(abui).Owners);
+        Assert.Contains(MainPlugin.PluginId, Harmony.GetPatchInfo(moveTo).Owners);
+        Assert.Contains("UCM UI compatibility installed", log.ToString());
     }
 }

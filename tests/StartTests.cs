@@ -12,7 +12,7 @@ public class StartTests
         // Every class marked for Harmony found its target.
         var patched = Harmony.GetPatchInfo(typeof(Landfall.TABS.UnitBlueprint).GetMethods().First(m => m.Name == "Spawn" && m.GetParameters().Length == 9));
         Assert.Contains(MainPlugin.PluginId, patched.Owners);
-        Assert.Equal(48, Harmony.GetAllPatchedMethods().Count());
+        Assert.Equal(48, Harmony.GetAllPatchedMethods().Count(m => m.DeclaringType.Assembly == typeof(Landfall.TABS.Unit).Assembly && Harmony.GetPatchInfo(m).Owners.Contains(MainPlugin.PluginId)));
         Assert.Contains("[自走棋模式]", player.Screen());
 
         Assert.True(player.Click("自走棋模式"));
