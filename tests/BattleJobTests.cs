@@ -8,15 +8,6 @@ using Xunit;
 
 public class BattleJobTests
 {
-    static Host.Player NewRun()
-    {
-        var player = TestSetup.Play();
-        player.Click("自走棋模式");
-        player.Click("新游戏");
-        player.Frames(60);
-        return player;
-    }
-
     /// <summary>
     /// A new run with its first augment choice set aside, at the given stage and round with the
     /// given cards ("name:stars") as the roster; a later round's encounter is loaded by leaving
@@ -24,7 +15,7 @@ public class BattleJobTests
     /// </summary>
     static Host.Player Encounter(int stage, int round, params string[] cards)
     {
-        var player = NewRun();
+        var player = TestSetup.NewRun();
         var run = player.Plugin.Controller.Run;
         run.ChoiceKind = null;
         run.PendingChoices.Clear();
@@ -44,11 +35,7 @@ public class BattleJobTests
         var run = player.Plugin.Controller.Run;
         run.EncounterUnitIds.Clear();
         run.EncounterStars.Clear();
-        player.Do("click Menu");
-        player.Do("click Main menu");
-        if (!player.Screen().Contains("Mode menu")) player.Click("自走棋模式");
-        player.Click("继续");
-        player.Frames(60);
+        TestSetup.Relaunch(player);
     }
 
     static NativeUnit Unit(string name) => GameDatabase.Units.First(u => u.Name == name);
@@ -74,7 +61,7 @@ public class BattleJobTests
     [Fact]
     public void StartGate_RefusesAnOpenChoiceAnEmptyOrOverfullBoard_ClaimsTheVault_ThenStarts()
     {
-        var player = NewRun();
+        var player = TestSetup.NewRun();
         var run = player.Plugin.Controller.Run;
         Assert.Equal("augment", run.ChoiceKind);
         player.Do("click Start battle");

@@ -13,13 +13,8 @@ public class GearJobTests
     /// </summary>
     static Host.Player Encounter(string[] cards, params string[] gear)
     {
-        var player = TestSetup.Play();
-        player.Click("自走棋模式");
-        player.Click("新游戏");
-        player.Frames(60);
+        var player = TestSetup.NewRun(true);
         var run = player.Plugin.Controller.Run;
-        run.ChoiceKind = null;
-        run.PendingChoices.Clear();
         run.Shop.Clear();
         run.Roster.Clear();
         foreach (var card in cards)

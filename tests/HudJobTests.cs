@@ -19,15 +19,6 @@ using Object = UnityEngine.Object;
 /// </summary>
 public class HudJobTests
 {
-    static Host.Player Start()
-    {
-        var player = TestSetup.Play();
-        player.Click("自走棋模式");
-        player.Click("新游戏");
-        player.Frames(60);
-        return player;
-    }
-
     /// <summary>A click, then half a second of frames, as the host's input line does.</summary>
     static void Press(Host.Player player, string text)
     {
@@ -95,7 +86,7 @@ public class HudJobTests
     [Fact]
     public void RunPanels_ShowTheRunWithTooltipsAndToasts_AndHideBehindTheGamesMenusAndTheBattle()
     {
-        var player = Start();
+        var player = TestSetup.NewRun();
         var run = player.Plugin.Controller.Run;
         run.PendingChoices = new List<string> { "spoon", "tiny_titans", "windfall_silver" };
         player.Frames(30);
@@ -162,7 +153,7 @@ public class HudJobTests
     [Fact]
     public void OtherLanguage_TheHudsTextsComeThroughTheCatalogAndTheGamesTables_AndTheFontFollows()
     {
-        var player = Start();
+        var player = TestSetup.NewRun();
         var locale = AccessTools.Field(typeof(Localizer), "m_locale");
         var before = locale.GetValue(null);
         try

@@ -12,27 +12,6 @@ public class ModeJobTests
 {
     static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
 
-    /// <summary>A new run in its first placement, with the opening augment choice put aside.</summary>
-    internal static Host.Player NewRun()
-    {
-        var player = TestSetup.Play();
-        Assert.True(player.Click("自走棋模式"));
-        Assert.True(player.Click("新游戏"));
-        player.Frames(60);
-        var run = player.Plugin.Controller.Run;
-        run.ChoiceKind = null; run.PendingChoices.Clear();
-        player.Plugin.Controller.UpdateHud();
-        return player;
-    }
-
-    /// <summary>The game's escape menu, then its "Main menu".</summary>
-    internal static void LeaveByEscapeMenu(Host.Player player)
-    {
-        Assert.True(player.Click("Menu"));
-        Assert.True(player.Click("Main menu"));
-        player.Frames(30);
-    }
-
     [Fact]
     public void ModeMenu_OpensFromTheInjectedEntry_TurnsNavigationOff_AndBackTurnsItOn()
     {
@@ -57,7 +36,7 @@ public class ModeJobTests
     [Fact]
     public void NewGame_StartsRoundOneWithThreeOneCostUnits_ArchivesTheOldRun_AndIgnoresASecondClickWhileLoading()
     {
-        var player = NewRun();
+        var player = TestSetup.NewRun(true);
         var first = player.Plugin.Controller.Run;
         var screen = player.Screen();
         foreach (var item in new[] { "Run/Shop: 0 | 血量：100 | 1级", "Run/Text: 回合 1-1", "Money: 0" }) Assert.Contains(item, screen);
@@ -66,7 +45,7 @@ public class ModeJobTests
         Assert.Equal(5, first.Shop.Count);
         Assert.True(File.Exists(RunStore.FilePath));
 
-        LeaveByEscapeMenu(player);
+        TestSetup.LeaveByEscapeMenu(player);
         Assert.True(player.Click("新游戏"));
         var second = player.Plugin.Controller.Run;
         // The button is gone at once; the controller also turns away a second start while the level loads.
@@ -81,9 +60,9 @@ public class ModeJobTests
     [Fact]
     public void Continue_PaysASettledWinFirst_AndIsNotOfferedForADeadOrOutOfRangeRun()
     {
-        var player = NewRun();
+        var player = TestSetup.NewRun(true);
         var controller = player.Plugin.Controller;
-        LeaveByEscapeMenu(player);
+        TestSetup.LeaveByEscapeMenu(player);
         var run = controller.Run;
         run.Settled = true; run.LastWon = true;
         controller.Save();
@@ -94,7 +73,7 @@ public class ModeJobTests
         Assert.Equal(1, run.Wins);
         Assert.True(run.Gold >= 5);
 
-        LeaveByEscapeMenu(player);
+        TestSetup.LeaveByEscapeMenu(player);
         run.Dead = true; run.Health = 0;
         controller.UpdateHud();
         Assert.Contains("(继续 · 0血 · 1-2)", player.Screen());
@@ -108,7 +87,7 @@ public class ModeJobTests
     [Fact]
     public void EscapeMenuMainMenu_InAnEncounter_SavesTheBoard_OpensTheModeMenu_AndContinueResumesTheRound()
     {
-        var player = NewRun();
+        var player = TestSetup.NewRun(true);
         Assert.True(player.Place(-5, 0));
         player.Frames(10);
         // While the game's escape menu is open the HUD stands aside.
@@ -135,8 +114,8 @@ public class ModeJobTests
     [Fact]
     public void FreeMode_StartsAnUnsavedRunWithItsOptions_ArrowsStopAtTheirBounds_AndTheMenuGetsTheSavedRunBack()
     {
-        var player = NewRun();
-        LeaveByEscapeMenu(player);
+        var player = TestSetup.NewRun(true);
+        TestSetup.LeaveByEscapeMenu(player);
         var saved = player.Plugin.Controller.Run;
         Assert.True(player.Click("自由模式"));
         foreach (var option in new[] { "无限金币", "全单位", "2星", "无限部署", "全装备" }) Assert.True(player.Click(option));
@@ -156,7 +135,7 @@ public class ModeJobTests
         Assert.Equal(GameDatabase.Units.Count(u => u.ShopEligible && u.NativeCost > 0) * 2, run.Roster.Count);
         Assert.Equal(GearCatalog.All.Count() * 3, run.Gear.Count);
 
-        LeaveByEscapeMenu(player);
+        TestSetup.LeaveByEscapeMenu(player);
         Assert.Contains("[继续 · 100血 · 1-1]", player.Screen());
         Assert.Equal(saved.Roster.Select(c => c.Token), player.Plugin.Controller.Run.Roster.Select(c => c.Token));
     }
@@ -164,7 +143,7 @@ public class ModeJobTests
     [Fact]
     public void SavedRun_IsShownInContinueAfterARestart_WithItsFinaleStage()
     {
-        var player = NewRun();
+        var player = TestSetup.NewRun(true);
         var run = player.Plugin.Controller.Run;
         run.Stage = 6; run.Round = 3; run.FinaleStage = 6;
         player.Plugin.Controller.Save();

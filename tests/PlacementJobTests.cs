@@ -15,7 +15,7 @@ public class PlacementJobTests
     /// <summary>A new run whose roster is replaced by cards of the named unit at these stars, shown on the placement screen.</summary>
     static Host.Player RunWith(string name, params int[] stars)
     {
-        var player = ModeJobTests.NewRun();
+        var player = TestSetup.NewRun(true);
         var controller = player.Plugin.Controller;
         controller.Run.Roster.Clear();
         controller.Run.Roster.AddRange(stars.Select(star => new CardStack { UnitId = Named(name).Id, Stars = star }));
@@ -52,7 +52,7 @@ public class PlacementJobTests
         Assert.Contains("Units: 0 / 3", player.Screen());
 
         // Outside the mode the game's own campaign keeps its placement screen.
-        ModeJobTests.LeaveByEscapeMenu(player);
+        TestSetup.LeaveByEscapeMenu(player);
         Assert.True(player.Click("返回"));
         Assert.True(player.Click("Campaign"));
         player.Frames(60);

@@ -12,37 +12,6 @@ using Xunit;
 /// </summary>
 public class ShopJobTests
 {
-    static Host.Player Start()
-    {
-        var player = TestSetup.Play();
-        player.Click("自走棋模式");
-        player.Click("新游戏");
-        player.Frames(60);
-        return player;
-    }
-
-    /// <summary>The opening augment is set aside, so the shop can be used at once.</summary>
-    static RunData Skip(Host.Player player)
-    {
-        var run = player.Plugin.Controller.Run;
-        run.ChoiceKind = null;
-        run.PendingChoices.Clear();
-        run.AugmentRounds.Add(run.Serial);
-        player.Frames(30);
-        return run;
-    }
-
-    /// <summary>Back to the main menu through the game's escape menu, and on with 继续.</summary>
-    static void Relaunch(Host.Player player)
-    {
-        player.Click("Menu");
-        player.Click("Main menu");
-        player.Frames(30);
-        player.Click("自走棋模式");
-        Assert.True(player.Click("继续"));
-        player.Frames(60);
-    }
-
     /// <summary>Fields four-star kings, wins the fight and goes on from the result screen.</summary>
     static void Win(Host.Player player, int kings = 1)
     {
@@ -65,8 +34,8 @@ public class ShopJobTests
     [Fact]
     public void Buy_SpendsTheCost_MarksTheOffer_MergesThreeCopies_AndTooLittleGoldBuysNothing()
     {
-        var player = Start();
-        var run = Skip(player);
+        var player = TestSetup.NewRun(true);
+        var run = player.Plugin.Controller.Run;
         var owned = GameDatabase.Find(run.Roster[0].UnitId);
         var dear = GameDatabase.Units.First(u => u.ShopEligible && u.Cost == 3);
         run.Roster = new List<CardStack> { new CardStack { UnitId = owned.Id } };
@@ -94,8 +63,8 @@ public class ShopJobTests
     [Fact]
     public void Refresh_UsesAFreeRollThenTwoGold_DrawsFreshOffersByTheLevelsOdds_AndNeedsTheGold()
     {
-        var player = Start();
-        var run = Skip(player);
+        var player = TestSetup.NewRun(true);
+        var run = player.Plugin.Controller.Run;
         run.Level = 3;
         run.Gold = 2;
         run.FreeRolls = 1;
@@ -126,8 +95,8 @@ public class ShopJobTests
     [Fact]
     public void BuyExperience_SpendsFourGold_LevelsUpWithALargerTeamAndBetterOdds_AndNeedsTheGold()
     {
-        var player = Start();
-        var run = Skip(player);
+        var player = TestSetup.NewRun(true);
+        var run = player.Plugin.Controller.Run;
         run.Gold = 5;
         player.Frames(30);
         Assert.Contains("Units: 0 / 2", player.Screen());
@@ -147,8 +116,8 @@ public class ShopJobTests
     [Fact]
     public void Lock_Toggles_AndALockedShopKeepsItsOffersIntoTheNextRound_WhereTheStageOneLootIsGranted()
     {
-        var player = Start();
-        var run = Skip(player);
+        var player = TestSetup.NewRun(true);
+        var run = player.Plugin.Controller.Run;
         Assert.True(player.Click("锁定商店"));
         Assert.Contains("[已锁定]", player.Screen());
         Assert.True(RunStore.Load().Locked);
@@ -172,7 +141,7 @@ public class ShopJobTests
     [Fact]
     public void Choices_BlockTheBattle_RerollPerSlot_ApplyTheAugment_AndTheFreePickGivesACardWithAComponent()
     {
-        var player = Start();
+        var player = TestSetup.NewRun();
         var run = player.Plugin.Controller.Run;
         Assert.Contains("Choices/Text: 选择海克斯强化", player.Screen());
         Assert.Single(run.PendingChoices.Select(id => AugmentCatalog.Find(id).Tier).Distinct());
@@ -201,7 +170,7 @@ public class ShopJobTests
 
         run.Stage = 2;
         run.Round = 4;
-        Relaunch(player);
+        TestSetup.Relaunch(player);
         Assert.Contains("Choices/Text: 免费卡牌 · 五选一", player.Screen());
         Assert.Equal(5, run.PendingChoices.Count);
         var pick = GameDatabase.Find(run.PendingChoices[0]);
@@ -219,11 +188,11 @@ public class ShopJobTests
     [Fact]
     public void Vault_AfterAWonNeutralRound_Rerolls_ClaimsAll_AndClaimsItselfWhenTheTimeRunsOut()
     {
-        var player = Start();
-        var run = Skip(player);
+        var player = TestSetup.NewRun(true);
+        var run = player.Plugin.Controller.Run;
         run.Stage = 5;
         run.Round = 7;
-        Relaunch(player);
+        TestSetup.Relaunch(player);
         Win(player, 2);
         var screen = player.Screen();
         Assert.Contains("回合 6-1", screen);
