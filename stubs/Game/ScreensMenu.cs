@@ -70,18 +70,22 @@ namespace Landfall.TABS
         }
     }
 
+    /// <summary>A menu panel that opens and closes over the screen.</summary>
+    public abstract class MenuPanel : MonoBehaviour
+    {
+        protected GameObject m_panel;
+        public bool IsOpen => m_panel != null && m_panel.activeSelf;
+        public void Open() { m_panel.SetActive(true); }
+        public void Close() { m_panel.SetActive(false); }
+    }
+
     /// <summary>The in-level escape menu: Resume, Settings, Main menu.</summary>
-    public class EscapeMenu : MonoBehaviour
+    public class EscapeMenu : MenuPanel
     {
         public static EscapeMenu Instance { get; private set; }
-        GameObject m_panel;
-        public bool IsOpen => m_panel != null && m_panel.activeSelf;
 
         void Awake() { Instance = this; }
         void OnDestroy() { if (Instance == this) Instance = null; }
-
-        public void Open() { m_panel.SetActive(true); }
-        public void Close() { m_panel.SetActive(false); }
 
         internal static EscapeMenu Build(Transform canvas)
         {
@@ -99,17 +103,12 @@ namespace Landfall.TABS
     }
 
     /// <summary>The settings menu (from the main menu or the escape menu): a title and Back.</summary>
-    public class SettingsMenu : MonoBehaviour
+    public class SettingsMenu : MenuPanel
     {
         public static SettingsMenu Instance { get; private set; }
-        GameObject m_panel;
-        public bool IsOpen => m_panel != null && m_panel.activeSelf;
 
         void Awake() { Instance = this; }
         void OnDestroy() { if (Instance == this) Instance = null; }
-
-        public void Open() { m_panel.SetActive(true); }
-        public void Close() { m_panel.SetActive(false); }
 
         internal static SettingsMenu Build(Transform canvas)
         {
