@@ -107,7 +107,8 @@ public class ModeJobTests
         player.Frames(60);
         var screen = player.Screen();
         Assert.Contains("回合 1-1", screen);
-        Assert.Matches(@"Blue \S+ ★ at \(-5, 0\)", screen);
+        // Three equal starting draws merge at once, so the card may be ★★.
+        Assert.Matches(@"Blue \S+ ★+ at \(-5, 0\)", screen);
         Assert.Contains("Units: 1 / 2", screen);
     }
 

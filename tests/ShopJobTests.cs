@@ -146,6 +146,8 @@ public class ShopJobTests
         Assert.Contains("Choices/Text: 选择海克斯强化", player.Screen());
         Assert.Single(run.PendingChoices.Select(id => AugmentCatalog.Find(id).Tier).Distinct());
         run.PendingChoices = new List<string> { "windfall_silver", "spoon", "tiny_titans" };
+        // Offered as OfferAugments offers: remembered, so rerolls do not bring them back.
+        OfferHistoryRules.Remember(run.AugmentOfferHistory, run.PendingChoices);
         run.ChoiceTier = "silver";
         player.Frames(30);
 
