@@ -82,7 +82,7 @@ namespace TabsTeamfightTactics.Next
             foreach (Component component in unit.GetComponentsInChildren<Component>(true))
             {
                 // Skips components whose nearest Unit is a different unit nested under this one.
-                if (component == null || component.GetComponentInParent<Unit>() != unit) continue;
+                if (component == null || component.GetComponentInParent<Unit>(true) != unit) continue;
                 Type type = component.GetType(); bool movement = type.Name == "MovementHandler" || type.Name == "WheelMovementHandler"; bool damage = component is Weapon || type.Name == "Level";
                 if (!movement && !damage) continue;
                 // Movement handlers scale "multiplier"; weapons and Level scale "levelMultiplier".

@@ -103,7 +103,7 @@ namespace TabsTeamfightTactics.Next
 			{
 				// Components whose nearest Unit is some other unit nested in this hierarchy are
 				// skipped.
-				if (component == null || component.GetComponentInParent<Unit>() != state.Unit)
+				if (component == null || component.GetComponentInParent<Unit>(true) != state.Unit)
 					continue;
 				if (component is SpecialAbility special && special.Entity != null)
 					runtime.NativeAbilities.Add(special.Entity.Name);

@@ -33,7 +33,7 @@ static class NativeRosterSellPatch {
         var id = GameDatabase.Id(__instance.UnitID);
         var tag = __instance.GetComponent<StarRosterTag>();
         if (tag == null) return;
-        var stack = Scope.C.Run.Roster.FirstOrDefault(x => x.UnitId == id && x.Stars == tag.Stars && !Scope.C.Bridge.ProtectedCards.Contains(x.Token));
+        var stack = Scope.C.Run.Roster.FirstOrDefault(x => x.UnitId == id && x.Stars == tag.Stars && x.Count > 0 && !Scope.C.Bridge.ProtectedCards.Contains(x.Token));
         if (stack != null) Scope.C.Sell("instance:" + stack.Token);
     }
 }

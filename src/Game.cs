@@ -192,7 +192,7 @@ namespace TabsTeamfightTactics.Next
             var behavior = nativeButton.GetComponent<NativeCardHover>();
             // If the unit is not in the database, the card keeps its component but gets its native
             // colours back.
-            if (unit == null) { if (behavior != null) behavior.Restore(); return; }
+            if (unit == null) { if (behavior != null) { behavior.hovering = false; behavior.Restore(); } return; }
             if (behavior == null) behavior = nativeButton.gameObject.AddComponent<NativeCardHover>();
             behavior.Configure(nativeButton, unit.Id, UiPalette.Quality(unit.Cost));
         }

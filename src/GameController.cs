@@ -785,7 +785,7 @@ namespace TabsTeamfightTactics.Next
             if (!CanEdit() || Run.PendingVault) return;
             CardStack card;
             // Keys are either "instance:" plus a token (9-character prefix) or "unitId|stars". The
-            // grouped form takes the first unprotected stack with that unit and star.
+            // grouped form takes the first owned, unprotected stack with that unit and star.
             if (key.StartsWith("instance:"))
             {
                 card = Run.Roster.FirstOrDefault(x => x.Token == key.Substring(9));
@@ -795,7 +795,7 @@ namespace TabsTeamfightTactics.Next
                 var parts = key.Split('|');
                 if (parts.Length != 2 || !int.TryParse(parts[1], out var star)) return;
                 var protectedIds = Bridge.ProtectedCards;
-                card = Run.Roster.FirstOrDefault(x => x.UnitId == parts[0] && x.Stars == star && !protectedIds.Contains(x.Token));
+                card = Run.Roster.FirstOrDefault(x => x.UnitId == parts[0] && x.Stars == star && x.Count > 0 && !protectedIds.Contains(x.Token));
             }
             if (card == null) return;
             var unit = GameDatabase.Find(card.UnitId);

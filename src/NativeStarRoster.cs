@@ -299,7 +299,7 @@ namespace TabsTeamfightTactics.Next {
         }
         Image image=edge.GetComponent<Image>(); image.raycastTarget=false;
         TacticsHud.HorizontalGradient gradient=edge.AddComponent<TacticsHud.HorizontalGradient>();
-        gradient.Vertical=stars<5 && (side==1 || side==3);
+        gradient.Vertical=side==1 || side==3;
         // Prismatic edges each take one quarter of the palette, going 0 to 1 around the card.
         // Lower tiers stay within 0 to 0.5: the top goes 0 to .25, the right .5 to .25, the bottom
         // .25 to .5 and the left .25 to 0.

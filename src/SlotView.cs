@@ -225,7 +225,7 @@ namespace TabsTeamfightTactics.Next
                 roster.Add(unit);
                 value += CampaignRules.EnemyPrice(unit.Cost, 1);
             }
-            if (roster.Count < range.Min || !CoreClassActive(roster, carry, thresholds)) return null;
+            if (roster.Count < range.Min || roster.Count > range.Max || !CoreClassActive(roster, carry, thresholds)) return null;
             var stars = roster.Select(u => u.Has(primary) ? 5 : 1).ToArray();
             // Raises stars one level per pass over the whole roster in roster order. The budget
             // spreads level by level instead of maxing the first unit. Primary units start at 5

@@ -202,7 +202,7 @@ namespace TabsTeamfightTactics.Next
                 if (!(renderer is MeshRenderer) && !(renderer is SkinnedMeshRenderer)) continue;
                 // Renderers of nested units are left to their own outline, which Family gives
                 // them.
-                if (renderer.GetComponentInParent<Unit>() != containingUnit) continue;
+                if (renderer.GetComponentInParent<Unit>(true) != containingUnit) continue;
                 var surface = new Surface { Renderer = renderer, Skin = renderer as SkinnedMeshRenderer };
                 surface.Filter = surface.Skin == null ? renderer.GetComponent<MeshFilter>() : null;
                 surface.Original = surface.Skin != null ? surface.Skin.sharedMesh : surface.Filter != null ? surface.Filter.sharedMesh : null;

@@ -123,6 +123,14 @@ public class BattleJobTests
         Assert.Equal(StarRules.SpawnSize(1, 3), blowdart.transform.localScale.x, 3);
         Assert.Equal(StarRules.Health(150, 3, 1) + 200, clubber.data.maxHealth);
         Assert.Equal(StarRules.DamageMultiplier(3) * 1.05f, Damage(clubber), 3);
+        // Three stars outline the unit, also one whose object is inactive when it gets them.
+        bool Outlined(Unit unit) => unit.GetComponentsInChildren<UnityEngine.Renderer>(true).Any(r => r.sharedMaterials.Any(m => m.name == "Tactics star outline mask"));
+        Assert.True(Outlined(blowdart));
+        var enemy = UnityEngine.Object.FindObjectsOfType<Unit>().First(u => u.Team == Team.Red && !Outlined(u));
+        enemy.gameObject.SetActive(false);
+        StarOutline.Apply(enemy, 3);
+        enemy.gameObject.SetActive(true);
+        Assert.True(Outlined(enemy));
 
         // Battle: the lone legacy unit (cost 1, double power) gets x5 health, +200 and x2 damage.
         player.Do("click Start battle");

@@ -96,6 +96,8 @@ public class PlacementJobTests
     {
         var player = RunWith("武僧", 1, 1);
         var run = player.Plugin.Controller.Run;
+        // A stack with no copies left, listed first, is never the one sold.
+        run.Roster.Insert(0, new CardStack { UnitId = Named("武僧").Id, Count = 0 });
         run.Gear.Clear();
         player.Plugin.Controller.GrantGear(GearCatalog.All.First(g => g.Name == "腰带").Id);
         player.Plugin.Controller.UpdateHud();
@@ -109,12 +111,12 @@ public class PlacementJobTests
         player.Frames(10);
         var once = player.Screen();
         foreach (var item in new[] { "[武僧 ★ ×0]", "Money: 1", "Blue 武僧 ★ at (-5, 0)" }) Assert.Contains(item, once);
-        Assert.Single(run.Roster);
+        Assert.Equal(new[] { 0, 1 }, run.Roster.Select(c => c.Count));
 
         // Only the worn copy is left: a right-click sells nothing.
         Assert.True(player.Click("武僧 ★ ×0", right: true));
         player.Frames(10);
         Assert.Contains("Money: 1", player.Screen());
-        Assert.Single(run.Roster);
+        Assert.Equal(new[] { 0, 1 }, run.Roster.Select(c => c.Count));
     }
 }

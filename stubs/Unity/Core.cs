@@ -134,11 +134,12 @@ namespace UnityEngine
             foreach (Component c in go.components) if (c is T t) found.Add(t);
             foreach (Transform child in go.transform.children) if (includeInactive || child.go.active) Collect(child.go, includeInactive, found);
         }
-        /// <summary>Skips inactive game objects, as Unity's parameterless overload does.</summary>
-        public T GetComponentInParent<T>()
+        /// <summary>Skips inactive game objects unless asked to include them, as Unity does.</summary>
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform t = transform; t != null; t = t.parentT)
-                if (t.go.activeInHierarchy) { T found = t.go.GetComponent<T>(); if (found != null) return found; }
+                if (includeInactive || t.go.activeInHierarchy) { T found = t.go.GetComponent<T>(); if (found != null) return found; }
             return default;
         }
 
@@ -170,6 +171,7 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
