@@ -16,7 +16,7 @@ namespace TabsTeamfightTactics.Next
         public bool InBattle;
         private bool selling;
         private bool freeSetup;
-        private float refreshNative;
+        private float nextRosterRefresh;
         private readonly System.Random random = new System.Random();
         private string status = "";
         private readonly Dictionary<string, List<TraitMemberView>> memberViews =
@@ -223,7 +223,7 @@ namespace TabsTeamfightTactics.Next
                     Stage = options.StartStage,
                     Round = options.StartRound,
                     FinaleStage = options.StartStage > FinaleRules.EstimatedFirstBossStage ||
-                                  (options.StartStage == FinaleRules.EstimatedFirstBossStage && options.StartRound == 7)
+                                  (options.StartStage == FinaleRules.EstimatedFirstBossStage && options.StartRound == FinaleRules.LastRound)
                                       ? FinaleRules.EstimatedFirstBossStage
                                       : 0,
                     EncounterRulesVersion = 47,
@@ -387,9 +387,9 @@ namespace TabsTeamfightTactics.Next
             }
             // Roster refresh is throttled to once per 0.6 s of unscaled time, so it keeps running
             // when the time scale is 0.
-            if (Time.unscaledTime > refreshNative)
+            if (Time.unscaledTime > nextRosterRefresh)
             {
-                refreshNative = Time.unscaledTime + 0.6f;
+                nextRosterRefresh = Time.unscaledTime + 0.6f;
                 Bridge.RefreshRoster();
             }
         }
@@ -570,17 +570,17 @@ namespace TabsTeamfightTactics.Next
             // gold gives 5 + 3 = 8; 80 gold with the augment gives 5 + 7 = 12; pirate interest is
             // added on top.
             Run.Gold += 5 + System.Math.Min(Has("rich_get_richer") ? 7 : 5, Run.Gold / 10) +
-                        TraitRules.PirateInterest(Run.LastTraits.TryGetValue("pirate", out var p) ? p : 0);
+                        TraitRules.PirateInterest(Run.LastTraits.TryGetValue("pirate", out var pirateCount) ? pirateCount : 0);
             // Every bonus whose key ends in ":payday" adds its stored value each won round.
             foreach (var bonus in Run.Bonuses)
                 if (bonus.Key.EndsWith(":payday")) Run.Gold += bonus.Value;
             GrantExperience(2);
             // Secret thresholds are cumulative; 30 or more grants all three rewards.
-            if (Run.LastTraits.TryGetValue("secret", out var s))
+            if (Run.LastTraits.TryGetValue("secret", out var secretCount))
             {
-                if (s >= 9) Run.FreeRolls += 2;
-                if (s >= 21) GrantExperience(20);
-                if (s >= 30) Run.Gold += 15;
+                if (secretCount >= 9) Run.FreeRolls += 2;
+                if (secretCount >= 21) GrantExperience(20);
+                if (secretCount >= 30) Run.Gold += 15;
             }
             // Advance returns the next stage and round as a two-element array.
             var next = Rules.Advance(Run.Stage, Run.Round);
@@ -679,10 +679,10 @@ namespace TabsTeamfightTactics.Next
         {
             if (!CanBuyExperience()) return;
             // cruel_pact pays 6 health instead of 4 gold; the HUD's XpCost shows the same values.
-            var healthCost = Has("cruel_pact");
-            if (healthCost) Run.Health -= 6;
+            var usesHealth = Has("cruel_pact");
+            if (usesHealth) Run.Health -= 6;
             else SpendGold(4);
-            GrantExperience(AugmentRules.PurchasedExperience(healthCost, Has("level_up")));
+            GrantExperience(AugmentRules.PurchasedExperience(usesHealth, Has("level_up")));
             Save();
             Bridge.RefreshPopulation();
             UpdateHud();
@@ -717,11 +717,11 @@ namespace TabsTeamfightTactics.Next
         {
             // Recently offered units are excluded. A failed draw leaves its slot out, so the shop
             // can hold fewer than five offers.
-            var fresh = OfferHistoryRules.Excluded(Run.CardOfferHistory);
+            var excluded = OfferHistoryRules.Excluded(Run.CardOfferHistory);
             Run.Shop.Clear();
             for (var i = 0; i < 5; i++)
             {
-                var unit = GameDatabase.ShopDraw(random, Run, fresh, true);
+                var unit = GameDatabase.ShopDraw(random, Run, excluded, true);
                 if (unit != null) Run.Shop.Add(new Offer { UnitId = unit.Id, Cost = unit.Cost });
             }
             OfferHistoryRules.Remember(Run.CardOfferHistory, Run.Shop.Select(o => o.UnitId));
@@ -794,8 +794,8 @@ namespace TabsTeamfightTactics.Next
             {
                 var parts = key.Split('|');
                 if (parts.Length != 2 || !int.TryParse(parts[1], out var star)) return;
-                var protectedIds = Bridge.ProtectedCards;
-                card = Run.Roster.FirstOrDefault(x => x.UnitId == parts[0] && x.Stars == star && x.Count > 0 && !protectedIds.Contains(x.Token));
+                var protectedTokens = Bridge.ProtectedCards;
+                card = Run.Roster.FirstOrDefault(x => x.UnitId == parts[0] && x.Stars == star && x.Count > 0 && !protectedTokens.Contains(x.Token));
             }
             if (card == null) return;
             var unit = GameDatabase.Find(card.UnitId);
@@ -915,15 +915,15 @@ namespace TabsTeamfightTactics.Next
             Run.ChoiceKind = "pick";
             Run.PendingChoices.Clear();
             Run.PickComponents.Clear();
-            var fresh = OfferHistoryRules.Excluded(Run.CardOfferHistory);
+            var excluded = OfferHistoryRules.Excluded(Run.CardOfferHistory);
             for (var i = 0; i < 5; i++)
             {
-                var unit = GameDatabase.ShopDraw(random, Run, fresh, false);
+                var unit = GameDatabase.ShopDraw(random, Run, excluded, false);
                 if (unit == null) continue;
                 Run.PendingChoices.Add(unit.Id);
                 // Each drawn id joins the set passed to ShopDraw, so later draws in this pick
                 // treat it like recent history.
-                fresh.Add(unit.Id);
+                excluded.Add(unit.Id);
             }
             OfferHistoryRules.Remember(Run.CardOfferHistory, Run.PendingChoices);
             EnsurePickComponents();
@@ -935,17 +935,17 @@ namespace TabsTeamfightTactics.Next
 
         private void EnsurePickComponents()
         {
-            foreach (var unit in Run.PendingChoices)
+            foreach (var unitId in Run.PendingChoices)
             {
                 string component;
                 // A component survives reloads unless it is missing or no longer resolves to a
                 // component, in which case a new random one is rolled.
-                if (Run.PickComponents.TryGetValue(unit, out component) &&
+                if (Run.PickComponents.TryGetValue(unitId, out component) &&
                     GearCatalog.Find(component)?.Component == true)
                 {
                     continue;
                 }
-                Run.PickComponents[unit] = GearCatalog.RandomId(random, true, false);
+                Run.PickComponents[unitId] = GearCatalog.RandomId(random, true, false);
             }
         }
 
@@ -1136,16 +1136,16 @@ namespace TabsTeamfightTactics.Next
                 .ToArray();
         }
 
-        private Reward BonusReward(string f = null)
+        private Reward BonusReward(string faction = null)
         {
             var factions = ActiveBonusFactions();
             // With no faction given and none active, gold is offered instead.
-            if (f == null && factions.Length == 0) return VaultGoldReward();
-            f = f ?? factions[random.Next(factions.Length)];
+            if (faction == null && factions.Length == 0) return VaultGoldReward();
+            faction = faction ?? factions[random.Next(factions.Length)];
             var kind = VaultRules.BonusKinds[random.Next(VaultRules.BonusKinds.Length)];
             var label = VaultRules.BonusLabel(kind);
             // The id is "faction:kind"; RewardLabel splits it at the last colon.
-            return new Reward { Kind = "bonus", Id = f + ":" + kind, Label = GameDatabase.FactionName(f) + " · " + label };
+            return new Reward { Kind = "bonus", Id = faction + ":" + kind, Label = GameDatabase.FactionName(faction) + " · " + label };
         }
 
         private Reward VaultGoldReward()
@@ -1346,26 +1346,26 @@ namespace TabsTeamfightTactics.Next
                 // Example: a weight of 0.125 shows as "12.5%", 0.25 as "25%".
                 m.Odds = string.Join("  ", odds.Select((p, i) => "<color=" + colors[i] + ">" + (p * 100).ToString("0.#") + "%</color>"));
                 if (Run.PendingVault)
-                    foreach (var r in Run.Vault)
+                    foreach (var reward in Run.Vault)
                     {
-                        var unit = r.Kind == "card" ? GameDatabase.Find(r.Id) : null;
-                        var gear = r.Kind == "gear" ? GearCatalog.Find(r.Id) : null;
-                        var bt = r.Kind == "bonus" && r.Id != null ? r.Id.Split(':')[0] : null;
-                        var icon = bt != null ? GameDatabase.TraitIcon(bt) : null;
+                        var unit = reward.Kind == "card" ? GameDatabase.Find(reward.Id) : null;
+                        var gear = reward.Kind == "gear" ? GearCatalog.Find(reward.Id) : null;
+                        var bonusFaction = reward.Kind == "bonus" && reward.Id != null ? reward.Id.Split(':')[0] : null;
+                        var icon = bonusFaction != null ? GameDatabase.TraitIcon(bonusFaction) : null;
                         if (unit != null)
                         {
                             // A card reward shows its unit's faction icon.
                             GameDatabase.FactionIcons.TryGetValue(unit.Faction, out icon);
                         }
-                        m.Offers.Add(new SlotView { Id = r.Id, Name = gear?.Name ?? RewardLabel(r),
-                            Subtitle = gear != null ? GearAttributes(gear) : r.Kind == "gold" ? r.Amount + "金币" : "免费领取",
+                        m.Offers.Add(new SlotView { Id = reward.Id, Name = gear?.Name ?? RewardLabel(reward),
+                            Subtitle = gear != null ? GearAttributes(gear) : reward.Kind == "gold" ? reward.Amount + "金币" : "免费领取",
                             Description = gear?.Description,
-                            Icon = unit?.Icon ?? (gear != null ? GameDatabase.GearIcon(r.Id) : r.Kind == "bonus" ? icon : r.Kind == "gold" ? GameDatabase.CoinIcon : null),
+                            Icon = unit?.Icon ?? (gear != null ? GameDatabase.GearIcon(reward.Id) : reward.Kind == "bonus" ? icon : reward.Kind == "gold" ? GameDatabase.CoinIcon : null),
                             UnitCard = unit != null,
                             ItemCard = gear != null,
                             GearComponent = gear != null && gear.Component,
                             Radiant = gear != null && gear.Radiant,
-                            Stars = r.Stars, Price = 0,
+                            Stars = reward.Stars, Price = 0,
                             FactionName = unit == null ? null : GameDatabase.FactionName(unit.Faction),
                             FactionIcon = icon,
                             FactionColor = UiPalette.Faction(unit != null ? unit.Faction : null),
@@ -1452,24 +1452,24 @@ namespace TabsTeamfightTactics.Next
                     var id = Run.PendingChoices[index];
                     if (Run.ChoiceKind == "augment")
                     {
-                        var a = AugmentCatalog.Find(id);
-                        if (a != null) m.Choices.Add(new ChoiceView { Id=id, Name=a.Name, Description=a.Description, Tier=a.Tier, Icon=a.EmblemTrait == null ? null : GameDatabase.TraitIcon(a.EmblemTrait), Color=AugmentColor(a.Tier),
+                        var augment = AugmentCatalog.Find(id);
+                        if (augment != null) m.Choices.Add(new ChoiceView { Id=id, Name=augment.Name, Description=augment.Description, Tier=augment.Tier, Icon=augment.EmblemTrait == null ? null : GameDatabase.TraitIcon(augment.EmblemTrait), Color=AugmentColor(augment.Tier),
                             CanReroll = CanRerollChoice(index),
                             RerollsRemaining = AugmentRerollRules.Remaining(index < Run.ChoiceRerollCounts.Count ? Run.ChoiceRerollCounts[index] : 0) });
                     }
                     else
                     {
-                        var u = GameDatabase.Find(id);
-                        if (u != null)
+                        var unit = GameDatabase.Find(id);
+                        if (unit != null)
                         {
                             Sprite choiceFactionIcon;
-                            GameDatabase.FactionIcons.TryGetValue(u.Faction, out choiceFactionIcon);
-                            m.Choices.Add(new ChoiceView { Id=id, Name=u.Name, Description=u.Cost + "费 · " + GameDatabase.FactionName(u.Faction), Icon=u.Icon,
+                            GameDatabase.FactionIcons.TryGetValue(unit.Faction, out choiceFactionIcon);
+                            m.Choices.Add(new ChoiceView { Id=id, Name=unit.Name, Description=unit.Cost + "费 · " + GameDatabase.FactionName(unit.Faction), Icon=unit.Icon,
                                 UnitCard=true,
-                                FactionName=GameDatabase.FactionName(u.Faction),
+                                FactionName=GameDatabase.FactionName(unit.Faction),
                                 FactionIcon=choiceFactionIcon,
-                                FactionColor=UiPalette.Faction(u.Faction),
-                                Color=UiPalette.Quality(u.Cost) });
+                                FactionColor=UiPalette.Faction(unit.Faction),
+                                Color=UiPalette.Quality(unit.Cost) });
                         }
                     }
                 }
@@ -1503,10 +1503,10 @@ namespace TabsTeamfightTactics.Next
 
         private void BuildSaleViews(HudModel m)
         {
-            var protectedIds = Bridge.ProtectedCards;
+            var protectedTokens = Bridge.ProtectedCards;
             // The key "unitId|stars" matches the grouped form Sell parses; protected stacks are
             // left out.
-            var grouped = Run.Roster.Where(x => !protectedIds.Contains(x.Token))
+            var grouped = Run.Roster.Where(x => !protectedTokens.Contains(x.Token))
                 .GroupBy(x => x.UnitId + "|" + x.Stars).ToDictionary(g => g.Key, g => g.ToList());
             // Grouping by token keeps the first card when tokens repeat, so the dictionary cannot
             // throw.
