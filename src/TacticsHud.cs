@@ -479,8 +479,8 @@ namespace TabsTeamfightTactics.Next {
             Image image = b.GetComponent<Image>();
             // The sprite is borrowed from the native campaign button when that path exists;
             // otherwise the plain panel look stays.
-            GameObject rootvault = GameObject.Find("Canvas/TitleSafe/SafeSpace/Main/Group/CampaignButton");
-            Button native = rootvault == null ? null : rootvault.GetComponent<Button>();
+            GameObject campaignButton = GameObject.Find("Canvas/TitleSafe/SafeSpace/Main/Group/CampaignButton");
+            Button native = campaignButton == null ? null : campaignButton.GetComponent<Button>();
             Image template = native == null ? null : native.targetGraphic as Image;
             if (template != null && template.sprite != null) { image.sprite = template.sprite; image.type = template.type; image.pixelsPerUnitMultiplier = template.pixelsPerUnitMultiplier; }
             image.color = Color.white;
@@ -499,7 +499,7 @@ namespace TabsTeamfightTactics.Next {
             Clear(play.transform);
             // The bottom strip is 310 tall in the vault and 270 otherwise. EquipmentBottom and
             // BuildTraits use the same two values, so they must change together.
-            float bottomSafe = m.Vault ? 310 : 270;
+            float bottomSafe = m.Vault ? UiPalette.VaultShopHeight : UiPalette.NormalShopHeight;
             GameObject bottomBackground = Box("Native gray bottom background", play.transform, new Vector2(.5f, 0), new Vector2(0, (bottomSafe + 8) / 2), new Vector2(0, bottomSafe + 8), new Color(.29f, .32f, .33f));
             RectTransform bottomRect = bottomBackground.GetComponent<RectTransform>();
             bottomRect.anchorMin = new Vector2(0, 0); bottomRect.anchorMax = new Vector2(1, 0);
@@ -575,7 +575,7 @@ namespace TabsTeamfightTactics.Next {
             float panelHeight = EquipmentPanelHeight(m);
             gearPanelHeight = panelHeight;
             float cell = EquipmentLayout.CardHeight(panelHeight);
-            float stride = cell + 4;
+            float stride = cell + EquipmentLayout.Gap;
             int slots = EquipmentLayout.Capacity(panelHeight);
             // Each page holds Capacity slots. For example, 13 items at 6 per page give 3 pages. An
             // empty bench still has one page.
@@ -589,12 +589,12 @@ namespace TabsTeamfightTactics.Next {
             int end = start + slots;
             for (int index = start; index < end; index++) {
                 if (index >= m.Gear.Count) {
-                    GameObject empty = Box("Empty equipment slot", gear.transform, new Vector2(.5f, 1), new Vector2(0, -34 - cell / 2 - (index - start) * stride), new Vector2(80, cell), new Color(.16f, .18f, .19f, .45f));
+                    GameObject empty = Box("Empty equipment slot", gear.transform, new Vector2(.5f, 1), new Vector2(0, -EquipmentLayout.Header - cell / 2 - (index - start) * stride), new Vector2(80, cell), new Color(.16f, .18f, .19f, .45f));
                     empty.GetComponent<Image>().raycastTarget = false;
                     CardOutline(empty, new Color(.1f, .12f, .13f, .6f));
                 } else {
                     SlotView item = m.Gear[index];
-                    Button b = Slot(gear.transform, item, new Vector2(.5f, 1), new Vector2(0, -34 - cell / 2 - (index - start) * stride), new Vector2(80, cell), null);
+                    Button b = Slot(gear.transform, item, new Vector2(.5f, 1), new Vector2(0, -EquipmentLayout.Header - cell / 2 - (index - start) * stride), new Vector2(80, cell), null);
                     b.interactable = enabled && item.Enabled;
                     // GearTag marks the slot as a drop target for OnEndDrag.
                     b.gameObject.AddComponent<GearTag>().Token = item.Id;
@@ -615,7 +615,7 @@ namespace TabsTeamfightTactics.Next {
         }
 
         float EquipmentBottom(HudModel m) {
-            float result = canvasRect.rect.yMin + (m.Vault ? 310 : 270) + 8;
+            float result = canvasRect.rect.yMin + (m.Vault ? UiPalette.VaultShopHeight : UiPalette.NormalShopHeight) + 8;
             if (GameBridge.UnitRowTopScreenY != null) {
                 Vector2 local;
                 RectTransformUtility.ScreenPointToLocalPointInRectangle(canvasRect, new Vector2(0, GameBridge.UnitRowTopScreenY.Value), null, out local);
@@ -658,7 +658,7 @@ namespace TabsTeamfightTactics.Next {
         }
 
         void BuildTraits(HudModel m) {
-            float availableHeight = canvasRect.rect.height - sidebarTop - 36 - 32 - (m.Vault ? 310 : 270) - 54;
+            float availableHeight = canvasRect.rect.height - sidebarTop - 36 - 32 - (m.Vault ? UiPalette.VaultShopHeight : UiPalette.NormalShopHeight) - 54;
             // The viewport fits 48 per trait, between 48 and 384 and within the space left above
             // the bottom strip. Longer lists scroll inside it.
             float viewportHeight = Mathf.Min(Mathf.Max(48, Mathf.Min(384, availableHeight)), Mathf.Max(48, m.Traits.Count * 48));
@@ -865,16 +865,16 @@ namespace TabsTeamfightTactics.Next {
                 UnitCardFrame(button.transform, size, view.Color, true, view.Stars, true);
                 return button;
             }
-            bool shortcard = size.x < 100; float line1 = shortcard ? 20 : 38; float detailLines = shortcard ? 16 : Mathf.Max(32, size.y - 126); float labelY = shortcard ? 28 : size.y - 85;
+            bool shortcard = size.x < 100; float nameBoxHeight = shortcard ? 20 : 38; float detailBoxHeight = shortcard ? 16 : Mathf.Max(32, size.y - 126); float labelY = shortcard ? 28 : size.y - 85;
             if (view.Icon != null) Icon(button.transform, view.Icon, new Vector2(.5f, 1), new Vector2(0, shortcard ? -17 : -29), new Vector2(shortcard ? 29 : 38, shortcard ? 29 : 38));
-            TextMeshProUGUI nameLabel = TextBox(button.transform, view.Name, new Vector2(.5f, 0), new Vector2(0, labelY), new Vector2(size.x - 6, line1), shortcard ? 12 : 18);
+            TextMeshProUGUI nameLabel = TextBox(button.transform, view.Name, new Vector2(.5f, 0), new Vector2(0, labelY), new Vector2(size.x - 6, nameBoxHeight), shortcard ? 12 : 18);
             nameLabel.color = view.Enabled ? Color.white : Color.gray;
             nameLabel.enableWordWrapping = !shortcard;
             nameLabel.enableAutoSizing = true;
             nameLabel.fontSizeMin = shortcard ? 9 : 12;
             nameLabel.fontSizeMax = shortcard ? 12 : 18;
             nameLabel.overflowMode = TextOverflowModes.Overflow;
-            TextMeshProUGUI detail = TextBox(button.transform, shortcard || string.IsNullOrEmpty(view.Description) ? view.Subtitle : view.Description, new Vector2(.5f, 0), new Vector2(0, shortcard ? 12 : 16 + detailLines / 2), new Vector2(size.x - (shortcard ? 6 : 20), detailLines), shortcard ? 10 : 18);
+            TextMeshProUGUI detail = TextBox(button.transform, shortcard || string.IsNullOrEmpty(view.Description) ? view.Subtitle : view.Description, new Vector2(.5f, 0), new Vector2(0, shortcard ? 12 : 16 + detailBoxHeight / 2), new Vector2(size.x - (shortcard ? 6 : 20), detailBoxHeight), shortcard ? 10 : 18);
             detail.color = view.Enabled ? shortcard ? gold : Color.white : Color.gray;
             detail.enableWordWrapping = !shortcard;
             AddTooltip(button.gameObject, view);
@@ -1036,7 +1036,7 @@ namespace TabsTeamfightTactics.Next {
         static string Signature(HudModel m) {
             StringBuilder text = new StringBuilder();
             text.Append(UiText.LanguageKey).Append('|').Append(UiText.Revision).Append('|').Append(m.Menu).Append('|').Append(m.FreeSetup).Append('|').Append(m.HasRun).Append('|').Append(m.ContinueLabel).Append('|').Append(m.InBattle).Append('|').Append(m.Vault).Append('|').Append(m.Locked).Append('|').Append(m.ChoiceTitle).Append('|').Append(m.Selling).Append('|').Append(m.CoinIcon == null ? 0 : m.CoinIcon.GetInstanceID()).Append('|').Append(m.RoundText).Append('|').Append(m.FreeRolls).Append('|').Append(m.XpCost).Append('|').Append(m.XpUsesHealth);
-            foreach (List<SlotView> group in new[] { m.Offers, m.Gear, m.Traits, m.Augments, m.SaleFactions, m.SaleCards }) { text.Append("#"); foreach (SlotView i in group) { text.Append(i.Id).Append('|').Append(i.Category).Append('|').Append(i.Price).Append('|').Append(i.Count).Append('|').Append(i.Maxed).Append('|').Append(i.TraitConditionMet).Append('|').Append(i.Stars).Append('|').Append(i.UnitCard).Append('|').Append(i.Purchased).Append('|').Append(i.ItemCard).Append('|').Append(i.Radiant).Append('|').Append(i.GearComponent).Append('|').Append(i.RecipeA == null ? 0 : i.RecipeA.GetInstanceID()).Append('|').Append(i.RecipeB == null ? 0 : i.RecipeB.GetInstanceID()).Append('|').Append(i.ResultIcon == null ? 0 : i.ResultIcon.GetInstanceID()).Append('|').Append(i.FactionIcon == null ? 0 : i.FactionIcon.GetInstanceID()).Append('|').Append(i.FactionColor).Append('|').Append(i.FactionName).Append('|').Append(i.Name).Append('|').Append(i.Subtitle).Append('|').Append(i.Description).Append('|').Append(i.Enabled).Append('|').Append(i.Color).Append('|').Append(i.Icon == null ? 0 : i.Icon.GetInstanceID()).Append(';'); AppendFactionSignature(text, i.FactionBadges); AppendMemberSignature(text, i.Members); } }
+            foreach (List<SlotView> group in new[] { m.Offers, m.Gear, m.Traits, m.Augments, m.SaleFactions, m.SaleCards }) { text.Append("#"); foreach (SlotView slot in group) { text.Append(slot.Id).Append('|').Append(slot.Category).Append('|').Append(slot.Price).Append('|').Append(slot.Count).Append('|').Append(slot.Maxed).Append('|').Append(slot.TraitConditionMet).Append('|').Append(slot.Stars).Append('|').Append(slot.UnitCard).Append('|').Append(slot.Purchased).Append('|').Append(slot.ItemCard).Append('|').Append(slot.Radiant).Append('|').Append(slot.GearComponent).Append('|').Append(slot.RecipeA == null ? 0 : slot.RecipeA.GetInstanceID()).Append('|').Append(slot.RecipeB == null ? 0 : slot.RecipeB.GetInstanceID()).Append('|').Append(slot.ResultIcon == null ? 0 : slot.ResultIcon.GetInstanceID()).Append('|').Append(slot.FactionIcon == null ? 0 : slot.FactionIcon.GetInstanceID()).Append('|').Append(slot.FactionColor).Append('|').Append(slot.FactionName).Append('|').Append(slot.Name).Append('|').Append(slot.Subtitle).Append('|').Append(slot.Description).Append('|').Append(slot.Enabled).Append('|').Append(slot.Color).Append('|').Append(slot.Icon == null ? 0 : slot.Icon.GetInstanceID()).Append(';'); AppendFactionSignature(text, slot.FactionBadges); AppendMemberSignature(text, slot.Members); } }
             foreach (ChoiceView c in m.Choices) { text.Append(c.Id).Append('|').Append(c.Name).Append('|').Append(c.Description).Append('|').Append(c.Tier).Append('|').Append(c.CanReroll).Append('|').Append(c.RerollsRemaining).Append('|').Append(c.UnitCard).Append('|').Append(c.Stars).Append('|').Append(c.FactionColor).Append('|').Append(c.FactionName).Append('|').Append(c.FactionIcon == null ? 0 : c.FactionIcon.GetInstanceID()).Append('|').Append(c.Color).Append('|').Append(c.Icon == null ? 0 : c.Icon.GetInstanceID()); AppendFactionSignature(text, c.FactionBadges); }
             return text.ToString();
         }
@@ -1261,11 +1261,10 @@ namespace TabsTeamfightTactics.Next {
             public override void ModifyMesh(VertexHelper mesh) {
                 if (!IsActive() || mesh.currentVertCount == 0) return;
                 List<UIVertex> source = new List<UIVertex>(); mesh.GetUIVertexStream(source); if (source.Count < 6) return;
-                Rect r = ((RectTransform)transform).rect; UIVertex left = source[0], right = source[0], top = source[0], bottom = source[0];
+                Rect r = ((RectTransform)transform).rect; UIVertex lowerLeft = source[0], upperLeft = source[0], upperRight = source[0], lowerRight = source[0];
                 // Each vertex is sorted into a quadrant by comparing it with the rect centre.
-                // Lower-left ends up in left, upper-left in right, lower-right in bottom and
-                // upper-right in top. These four act as corners for the UV interpolation below.
-                foreach (UIVertex v in source) { if (v.position.x <= r.center.x) { if (v.position.y <= r.center.y) left = v; else right = v; } else if (v.position.y <= r.center.y) bottom = v; else top = v; }
+                // These four then act as corners for the UV interpolation below.
+                foreach (UIVertex v in source) { if (v.position.x <= r.center.x) { if (v.position.y <= r.center.y) lowerLeft = v; else upperLeft = v; } else if (v.position.y <= r.center.y) lowerRight = v; else upperRight = v; }
                 // This is a 3×3 nine-slice grid. Columns split at 9.5 % and 90.5 % of the width,
                 // and rows at 5.5 % and 15.7 % of the height. The rect is rebuilt as nine quads
                 // replacing the source mesh.
@@ -1277,7 +1276,7 @@ namespace TabsTeamfightTactics.Next {
                     // sprite stretches over the whole rect. Colour runs from Quality to Quality
                     // lightened 35 % across x. With Footer set, the centre slice of the second row
                     // (the footer band) gets a dark-to-light ramp across x.
-                    for (int c = 0; c < 4; c++) { float x = xs[c], y = ys[c]; UIVertex v = left; v.position = new Vector3(Mathf.Lerp(r.xMin, r.xMax, x), Mathf.Lerp(r.yMin, r.yMax, y), left.position.z); v.uv0 = Vector4.Lerp(Vector4.Lerp(left.uv0, bottom.uv0, x), Vector4.Lerp(right.uv0, top.uv0, x), y); Color color = Prismatic ? Color.Lerp(Color.Lerp(UiPalette.PrismaticColor(.75f), UiPalette.PrismaticColor(.5f), x), Color.Lerp(UiPalette.PrismaticColor(0), UiPalette.PrismaticColor(.25f), x), y) : Color.Lerp(Quality, Color.Lerp(Quality, Color.white, .35f), x); if (Footer && row == 1 && column == 1) color = Color.Lerp(Color.Lerp(color, Color.black, .62f), Color.Lerp(color, Color.white, .72f), Mathf.InverseLerp(.095f, .905f, x)); v.color = color; quad[c] = v; }
+                    for (int c = 0; c < 4; c++) { float x = xs[c], y = ys[c]; UIVertex v = lowerLeft; v.position = new Vector3(Mathf.Lerp(r.xMin, r.xMax, x), Mathf.Lerp(r.yMin, r.yMax, y), lowerLeft.position.z); v.uv0 = Vector4.Lerp(Vector4.Lerp(lowerLeft.uv0, lowerRight.uv0, x), Vector4.Lerp(upperLeft.uv0, upperRight.uv0, x), y); Color color = Prismatic ? Color.Lerp(Color.Lerp(UiPalette.PrismaticColor(.75f), UiPalette.PrismaticColor(.5f), x), Color.Lerp(UiPalette.PrismaticColor(0), UiPalette.PrismaticColor(.25f), x), y) : Color.Lerp(Quality, Color.Lerp(Quality, Color.white, .35f), x); if (Footer && row == 1 && column == 1) color = Color.Lerp(Color.Lerp(color, Color.black, .62f), Color.Lerp(color, Color.white, .72f), Mathf.InverseLerp(.095f, .905f, x)); v.color = color; quad[c] = v; }
                     mesh.AddUIVertexQuad(quad);
                 }
             }
