@@ -104,7 +104,7 @@ namespace TabsTeamfightTactics.Next
             Unit unit = state.Unit; DataHandler data = unit.data; Dictionary<string, int> traits = state.Traits;
             Dictionary<string, int> enemyTraits; TeamTraits.TryGetValue(!state.Player, out enemyTraits);
             float health = StarRules.Health(state.BaseHealth, state.Stars, state.Definition == null ? 1 : state.Definition.Cost), damage = StarRules.DamageMultiplier(state.Stars), haste = StarRules.AttackSpeedMultiplier(state.Stars), speed = StarRules.MovementMultiplier(state.Stars);
-            float damagePercent = 0, hastePercent = 0, healthFlat = 0, meleePercent = 0, rangedPercent = 0, rangePercent = 0, rangeFlat = 0, healthPercent = 0, immediateHealth = 0, immediateDamage = 0;
+            float damagePercent = 0, hastePercent = 0, healthFlat = 0, meleePercent = 0, rangedPercent = 0, rangePercent = 0, rangeFlat = 0, healthPercent = 0, crownHealthPercent = 0, doubleTroubleBonus = 0;
             state.Lifesteal = 0; state.Regeneration = 0;
             if (state.Player && run != null && run.Bonuses != null && state.Definition != null)
                 foreach (string faction in new HashSet<string>(state.EffectiveTraits))
@@ -131,10 +131,10 @@ namespace TabsTeamfightTactics.Next
                 if (state.Player && !state.Summoned && DeployedUnits.Contains(unit))
                 {
                     if (Has(run, "vampiric_habits")) state.Lifesteal += 0.20f;
-                    int stars;
-                    if (state.Definition != null && DeployedCopies.TryGetValue(state.Player, out Dictionary<string, int> copies) && copies.TryGetValue(state.Definition.Id, out stars))
-                        immediateDamage = AugmentCombatRules.DoubleTrouble(run == null ? null : run.Augments, stars);
-                    damagePercent += immediateDamage;
+                    int copyCount;
+                    if (state.Definition != null && DeployedCopies.TryGetValue(state.Player, out Dictionary<string, int> copies) && copies.TryGetValue(state.Definition.Id, out copyCount))
+                        doubleTroubleBonus = AugmentCombatRules.DoubleTrouble(run == null ? null : run.Augments, copyCount);
+                    damagePercent += doubleTroubleBonus;
                 }
                 if (HasFaction(state, "tribal"))
                 {
@@ -193,7 +193,7 @@ namespace TabsTeamfightTactics.Next
                 // Secret counts on the enemy side slow this unit and cut its damage.
                 if (Count(enemyTraits, "secret") >= 3) speed *= 0.8f; if (Count(enemyTraits, "secret") >= 12) damage *= 0.8f;
                 CrownBonus crown;
-                if (!state.Summoned && DeployedUnits.Contains(unit) && Crowns.TryGetValue(unit, out crown)) { healthFlat += crown.Health; damagePercent += crown.Damage; immediateHealth = crown.HealthPercent; }
+                if (!state.Summoned && DeployedUnits.Contains(unit) && Crowns.TryGetValue(unit, out crown)) { healthFlat += crown.Health; damagePercent += crown.Damage; crownHealthPercent = crown.HealthPercent; }
                 if (HasFaction(state, "monarch") && MonarchTeamEnabled(state.Player))
                 {
                     int monarch = Count(traits, "monarch"); health = (health + healthFlat + MonarchRules.FlatHealth(monarch)) * (1 + MonarchRules.Health(monarch)); healthFlat = 0;
@@ -204,10 +204,10 @@ namespace TabsTeamfightTactics.Next
             bool crowned = combat && Crowns.ContainsKey(unit);
             // CrownScaled records whether the 1.1 scale is already applied, so the scale is only
             // applied on a change and dividing by 1.1 undoes it exactly once.
-            if (crowned != state.CrownScaled) { unit.transform.localScale *= crowned ? 1.1f : (float)(1 / 1.1f); state.CrownScaled = crowned; }
+            if (crowned != state.CrownScaled) { unit.transform.localScale *= crowned ? 1.1f : 1 / 1.1f; state.CrownScaled = crowned; }
             // Final health. With health 600, flat 100, crown 0.2, gear percent 0.1 and double
             // trouble 0.5 it is 700 * 1.2 * 1.1 * 1.5 = 1386. The result never drops below 1.
-            health = Mathf.Max(1, (health + healthFlat) * (1 + immediateHealth) * (1 + healthPercent) * (1 + immediateDamage));
+            health = Mathf.Max(1, (health + healthFlat) * (1 + crownHealthPercent) * (1 + healthPercent) * (1 + doubleTroubleBonus));
             // Keeps the current health fraction across the change: 300/600 becomes 500/1000. A
             // zero max health counts as full, and dead units stay at 0 so a stat refresh cannot
             // revive them.
@@ -391,7 +391,7 @@ namespace TabsTeamfightTactics.Next
             if (state.DeathTriggered || state.Summoned || state.Definition == null || state.Unit == null || !DeployedUnits.Contains(state.Unit)) return; ClearCrown(state); state.DeathTriggered = true;
             // A dying pirate also pays out; PirateReward pays only for player units.
             if (HasFaction(state, "pirate")) PirateReward(state);
-            if (!HasFaction(state, "spooky")) return; int skeletons = BattleTraitCount(state, "spooky"); if (TraitRules.SpookyCount(skeletons) == 0) return; Summon(state, "SKELETON", TraitRules.SpookyCount(skeletons), TraitRules.SpookyStars(skeletons));
+            if (!HasFaction(state, "spooky")) return; int spooky = BattleTraitCount(state, "spooky"); if (TraitRules.SpookyCount(spooky) == 0) return; Summon(state, "SKELETON", TraitRules.SpookyCount(spooky), TraitRules.SpookyStars(spooky));
         }
         static void PirateReward(UnitState state)
         {
@@ -472,7 +472,7 @@ namespace TabsTeamfightTactics.Next
             if (state.CrownImage != null && state.CrownImage.sprite == null) { state.CrownImage.sprite = KingIcon(); state.CrownImage.enabled = state.CrownImage.sprite != null; }
             state.CrownLabels.SetActive(true);
             // The crown sits higher when equipment icons are shown, so it clears them.
-            Vector3 position = IconAnchor(state) + Vector3.up * (state.Equipped.Count > 0 ? .55f : .12f); state.CrownLabels.transform.position = position; Camera camera = Camera.main; if (camera != null) state.CrownLabels.transform.rotation = camera.transform.rotation;
+            state.CrownLabels.transform.position = IconAnchor(state) + Vector3.up * (state.Equipped.Count > 0 ? .55f : .12f); Camera camera = Camera.main; if (camera != null) state.CrownLabels.transform.rotation = camera.transform.rotation;
         }
         static Vector3 IconAnchor(UnitState state)
         {

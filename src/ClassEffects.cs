@@ -166,17 +166,17 @@ namespace TabsTeamfightTactics.Next
 			damage += ClassRules.ArcanistTeamDamage(arcanist);
 			if (!Units.TryGetValue(state.Unit, out Runtime runtime))
 				return;
-			float health = 0f, faster = 0f;
+			float healthPercent = 0f, speedPercent = 0f;
 			if (Has(state, "assassin"))
 			{
-				faster += ClassRules.AssassinSpeed(runtime.Count("assassin"));
+				speedPercent += ClassRules.AssassinSpeed(runtime.Count("assassin"));
 				state.Lifesteal += ClassRules.AssassinLifesteal(runtime.Count("assassin"));
 			}
-			if (Has(state, "brawler")) health += ClassRules.BrawlerHealth(runtime.Count("brawler"));
+			if (Has(state, "brawler")) healthPercent += ClassRules.BrawlerHealth(runtime.Count("brawler"));
 			if (Has(state, "arcanist")) damage += ClassRules.ArcanistSelfDamage(runtime.Count("arcanist"));
 			if (Has(state, "guardian"))
 			{
-				health += ClassRules.GuardianHealth(runtime.Count("guardian"));
+				healthPercent += ClassRules.GuardianHealth(runtime.Count("guardian"));
 				flatHp += ClassRules.GuardianFlatHealth(runtime.Count("guardian"));
 			}
 			if (Has(state, "gunner")) damage += ClassRules.GunnerDamage(runtime.Count("gunner"));
@@ -188,27 +188,27 @@ namespace TabsTeamfightTactics.Next
 			}
 			if (Has(state, "cavalier"))
 			{
-				health += ClassRules.CavalierHealth(runtime.Count("cavalier"));
-				faster += ClassRules.CavalierSpeed(runtime.Count("cavalier"));
+				healthPercent += ClassRules.CavalierHealth(runtime.Count("cavalier"));
+				speedPercent += ClassRules.CavalierSpeed(runtime.Count("cavalier"));
 				damage += ClassRules.CavalierDamage(runtime.Count("cavalier"));
 			}
 			if (Has(state, "colossus"))
 			{
-				health += ClassRules.ColossusHealth(runtime.Count("colossus"));
+				healthPercent += ClassRules.ColossusHealth(runtime.Count("colossus"));
 				damage += ClassRules.ColossusDamage(runtime.Count("colossus"));
 			}
 			if (runtime.Transformed && Has(state, "shapeshifter"))
 			{
 				flatHp += ClassRules.ShapeshifterFlatHealth(runtime.Count("shapeshifter"));
-				health += ClassRules.ShapeshifterHealth(runtime.Count("shapeshifter"));
+				healthPercent += ClassRules.ShapeshifterHealth(runtime.Count("shapeshifter"));
 				haste += ClassRules.ShapeshifterHaste(runtime.Count("shapeshifter"));
 			}
 			// Flat health is added before the percentage. For example, hp 100, flatHp 50 and
-			// health 0.2 give 180. flatHp is then zeroed so the caller cannot add it a second
+			// healthPercent 0.2 give 180. flatHp is then zeroed so the caller cannot add it a second
 			// time.
-			hp = (hp + flatHp) * (1f + health);
+			hp = (hp + flatHp) * (1f + healthPercent);
 			flatHp = 0f;
-			speed *= 1f + faster;
+			speed *= 1f + speedPercent;
 		}
 
 		internal static float CaptureHaste(UnitState state, float factor, float bonus)
@@ -352,14 +352,14 @@ namespace TabsTeamfightTactics.Next
 			if (Has(state, "assassin") && ClassRules.Tier("assassin", runtime.Count("assassin")) >= 3 && !runtime.PoofGiven)
 			{
 				runtime.PoofGiven = true;
-				if (!runtime.NativeAbilities.Contains("MOVE_EVIL_ASSASSIN_POOF"))
-					Add(runtime, "MOVE_EVIL_ASSASSIN_POOF");
+				if (!runtime.NativeAbilities.Contains(NativeClassAbilities.Assassin))
+					Add(runtime, NativeClassAbilities.Assassin);
 			}
 			if (Has(state, "colossus") && ClassRules.Tier("colossus", runtime.Count("colossus")) > 0)
 			{
-				string key = ClassRules.ColossusGodBlock(runtime.Count("colossus")) ? "MOVE_MISC_BLOCKALWAYS" : "MOVE_MISC_BLOCKSLOW";
+				string key = ClassRules.ColossusGodBlock(runtime.Count("colossus")) ? NativeClassAbilities.GodBlock : NativeClassAbilities.NormalBlock;
 				// Skipped if the unit already has that block ability or always-block natively.
-				if (!runtime.NativeAbilities.Contains(key) && !runtime.NativeAbilities.Contains("MOVE_MISC_BLOCKALWAYS"))
+				if (!runtime.NativeAbilities.Contains(key) && !runtime.NativeAbilities.Contains(NativeClassAbilities.GodBlock))
 					Add(runtime, key);
 			}
 			if (Has(state, "guardian") && ClassRules.GuardianStartShield(runtime.Count("guardian")) && !runtime.GuardianStart)
@@ -373,7 +373,7 @@ namespace TabsTeamfightTactics.Next
 			// Only one guardian shield exists at a time. The start shield is replaced by the
 			// half-health one.
 			NativeClassAbilities.Destroy(runtime.Guardian);
-			runtime.Guardian = NativeClassAbilities.Attach(runtime.State, "MOVE_GOOD_BLOCKSHIELD", true);
+			runtime.Guardian = NativeClassAbilities.Attach(runtime.State, NativeClassAbilities.Guardian, true);
 			if (runtime.Guardian != null)
 				runtime.Added.Add(runtime.Guardian);
 		}
