@@ -172,10 +172,10 @@ namespace TabsTeamfightTactics.Next {
       // The entry is null and only records that the key exists, so readers of Factions must allow
       // a null value.
       if (Units.Any(u => !u.Modded && u.HasFaction("monarch"))) Factions["monarch"] = null;
-      foreach (string id in EmblemRules.Keys) {
+      foreach (string key in EmblemRules.Keys) {
         // Emblem maxima come from how many native units carry the emblem. Emblems with no native
         // carrier keep whatever maximum they had.
-        string key = id; int supply = Units.Count(u => !u.Modded && u.HasFaction(key));
+        int supply = Units.Count(u => !u.Modded && u.HasFaction(key));
         if (supply > 0) { if (ClassRules.IsClass(key)) ClassRules.ConfigureMaximum(key, supply); else TraitRules.ConfigureMaximum(key, supply); }
       }
       RefreshClassIcons();
@@ -197,10 +197,10 @@ namespace TabsTeamfightTactics.Next {
       Levels.Sort((a, b) => Budget(a).CompareTo(Budget(b)));
       // Missing gear icons only cost thumbnails, so the load goes on.
       try { LoadGearIcons(); } catch (Exception ex) { MainPlugin.Log.LogWarning("Native equipment thumbnails unavailable: " + ex.Message); }
-      var nine = Units.Where(u => !u.Modded && u.ShopEligible && u.Cost == 5).ToArray();
-      MainPlugin.Log.LogInfo("Nine-five native roster: " + nine.Length + " eligible five-cost types; " +
-        string.Join(",", nine.Select(u => u.Blueprint.Entity.Name)));
-      if (nine.Length < 9) MainPlugin.Log.LogWarning("Nine-five roster requires nine distinct native five-cost types; candidate disabled with current native pool.");
+      var fiveCosts = Units.Where(u => !u.Modded && u.ShopEligible && u.Cost == 5).ToArray();
+      MainPlugin.Log.LogInfo("Nine-five native roster: " + fiveCosts.Length + " eligible five-cost types; " +
+        string.Join(",", fiveCosts.Select(u => u.Blueprint.Entity.Name)));
+      if (fiveCosts.Length < 9) MainPlugin.Log.LogWarning("Nine-five roster requires nine distinct native five-cost types; candidate disabled with current native pool.");
       MainPlugin.Log.LogInfo("Native database ready: " + Units.Count + " units, " + Levels.Count + " campaign encounters. ms=" + timer.ElapsedMilliseconds);
     }
 
@@ -255,10 +255,9 @@ namespace TabsTeamfightTactics.Next {
         unit.FactionKeys = new string[0];
         unit.ClassKeys = modded ? new string[0] : ClassRules.Resolve(blueprint.Entity.Name);
         Units.Add(unit);
-        NativeUnit captured = unit;
         // Class icons are taken from unit icons, so each arriving icon gets another chance to fill
         // them.
-        try { RequestIcon(blueprint.Entity, icon => { captured.Icon = icon; RefreshClassIcons(); }); }
+        try { RequestIcon(blueprint.Entity, icon => { unit.Icon = icon; RefreshClassIcons(); }); }
         catch (Exception ex) { MainPlugin.Log.LogDebug("Icon pending: " + ex.Message); }
       }
       // The same blueprint can appear in several factions. Later calls merge keys into the
@@ -334,9 +333,9 @@ namespace TabsTeamfightTactics.Next {
     public static NativeUnit Match(params string[] names) {
       foreach (string name in names) {
         // Names are tried in order. Within one name, the cheapest native cost wins.
-        NativeUnit exact = Units.Where(x => !x.Modded && NativeNames.Matches(x.Blueprint.Entity.Name, name))
+        NativeUnit match = Units.Where(x => !x.Modded && NativeNames.Matches(x.Blueprint.Entity.Name, name))
           .OrderBy(x => x.NativeCost).FirstOrDefault();
-        if (exact != null) return exact;
+        if (match != null) return match;
       }
       return null;
     }

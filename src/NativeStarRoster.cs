@@ -159,7 +159,7 @@ namespace TabsTeamfightTactics.Next {
     public int Stars, Index;
     public string UnitId;
     public TMP_Text StarLabel, CountLabel;
-    internal GameObject PrismaticBorder;
+    internal GameObject TierBorder;
     internal int BorderStars;
     NativeRectState nativeName;
     bool cardArranged;
@@ -211,7 +211,7 @@ namespace TabsTeamfightTactics.Next {
       RestoreNativeRects();
       if(StarLabel!=null) StarLabel.gameObject.SetActive(false);
       if(CountLabel!=null) CountLabel.gameObject.SetActive(false);
-      if(PrismaticBorder!=null) PrismaticBorder.SetActive(false);
+      if(TierBorder!=null) TierBorder.SetActive(false);
     }
     /// <summary>
     /// Pooled or destroyed cards give back their native name layout.
@@ -239,11 +239,11 @@ namespace TabsTeamfightTactics.Next {
       string stars=new string('★',tag.Stars);
       Color starColor=UiPalette.StarColor(tag.Stars);
       // If a native card pool recycles this instance into another tier, replace its full-card border.
-      if(tag.PrismaticBorder!=null && tag.BorderStars!=tag.Stars) { UnityEngine.Object.Destroy(tag.PrismaticBorder); tag.PrismaticBorder=null; }
+      if(tag.TierBorder!=null && tag.BorderStars!=tag.Stars) { UnityEngine.Object.Destroy(tag.TierBorder); tag.TierBorder=null; }
       // Only 3 stars and above get a border. BorderStars records which tier the border was built
       // for.
-      if(tag.Stars>=3 && tag.PrismaticBorder==null) { tag.PrismaticBorder=TierFrame(button,tag.Stars); tag.BorderStars=tag.Stars; }
-      if(tag.PrismaticBorder!=null) tag.PrismaticBorder.SetActive(tag.Stars>=3);
+      if(tag.Stars>=3 && tag.TierBorder==null) { tag.TierBorder=TierFrame(button,tag.Stars); tag.BorderStars=tag.Stars; }
+      if(tag.TierBorder!=null) tag.TierBorder.SetActive(tag.Stars>=3);
       if(cost!=null) cost.enabled=false;
       // Labels are made once, and only when the cost text exists to borrow its font.
       if(tag.StarLabel==null && cost!=null) {
@@ -273,7 +273,7 @@ namespace TabsTeamfightTactics.Next {
       tag.RestoreNativeRects();
       if(tag.StarLabel!=null) UnityEngine.Object.Destroy(tag.StarLabel.gameObject);
       if(tag.CountLabel!=null) UnityEngine.Object.Destroy(tag.CountLabel.gameObject);
-      if(tag.PrismaticBorder!=null) UnityEngine.Object.Destroy(tag.PrismaticBorder);
+      if(tag.TierBorder!=null) UnityEngine.Object.Destroy(tag.TierBorder);
       UnityEngine.Object.Destroy(tag);
     }
     // A full-card border keeps every higher tier visibly distinct at roster scale; prismatic adds a
@@ -320,7 +320,7 @@ namespace TabsTeamfightTactics.Next {
     internal static UnitButton PreferredButton(PlacementUI ui) {
       // Only active cards are considered, in roster order. The selected tier wins, then the first
       // stocked tier, otherwise null.
-      StarRosterTag[] tags=((Component)ui).GetComponentsInChildren<StarRosterTag>(false).OrderBy(t=>t.Index).ToArray();
+      StarRosterTag[] tags=ui.GetComponentsInChildren<StarRosterTag>(false).OrderBy(t=>t.Index).ToArray();
       StarRosterTag selected=tags.FirstOrDefault(t=>Scope.C.Bridge.IsSelectedTier(t.UnitId,t.Stars))
         ?? tags.FirstOrDefault(t=>Scope.C.Bridge.Remaining(t.UnitId,t.Stars)>0);
       return selected==null ? null : selected.GetComponent<UnitButton>();

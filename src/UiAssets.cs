@@ -46,11 +46,9 @@ namespace TabsTeamfightTactics.Next
                         // Read the pixels before the Apply call below makes the texture
                         // unreadable. Reversing the order makes GetPixels32 throw.
                         var pixels = texture.GetPixels32();
-                        var width = texture.width;
-                        int minX = width;
+                        int minX = texture.width;
                         var maxX = -1;
-                        var height = texture.height;
-                        var minY = height;
+                        var minY = texture.height;
                         var maxY = -1;
                         // Crop to the opaque bounds so the sprite is centered on its visible content.
                         const byte threshold = 8;
@@ -416,8 +414,8 @@ namespace TabsTeamfightTactics.Next
         /// </summary>
         public static string[] Resolve(string entityName, string originalFaction)
         {
-            if ((originalFaction == "secret" || originalFaction == "legacy") && Targets.TryGetValue(Key(entityName), out var source))
-                return MonarchRules.IsMember(entityName) ? new[] { source, originalFaction, "monarch" } : new[] { source, originalFaction };
+            if ((originalFaction == "secret" || originalFaction == "legacy") && Targets.TryGetValue(Key(entityName), out var targetFaction))
+                return MonarchRules.IsMember(entityName) ? new[] { targetFaction, originalFaction, "monarch" } : new[] { targetFaction, originalFaction };
             var result = string.IsNullOrEmpty(originalFaction) ? new string[0] : new[] { originalFaction };
             return MonarchRules.IsMember(entityName) ? result.Concat(new[] { "monarch" }).Distinct().ToArray() : result;
         }
