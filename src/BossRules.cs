@@ -17,7 +17,7 @@ namespace TabsTeamfightTactics.Next
 
         public static int Budget(int stage)
         {
-            return Rules.CampaignBudgetTarget(stage, 7);
+            return Rules.CampaignBudgetTarget(stage, FinaleRules.LastRound);
         }
 
         public static decimal Value(int nativeCost, int stars)

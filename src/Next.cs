@@ -38,7 +38,7 @@ private static void Component(List<GearDef> all,GearDef gear){gear.Component=tru
 /// except damage and haste, which go through RadiantBonus. Flying axe alone changes cadence, from
 /// every 4 attacks to every 3.
 /// </summary>
-private static void Add(List<GearDef> all,string a,string b,GearDef gear){gear.RecipeA=a;gear.RecipeB=b;gear.Description=Describe(gear);all.Add(gear);var radiant=new GearDef{Id="radiant_"+gear.Id,Name="光明·"+gear.Name,RecipeA=a,RecipeB=b,Radiant=true,Ability=gear.Ability,Effect=gear.Effect,ProcEvery=gear.Id=="throwingaxe"?3:gear.ProcEvery,SelfHealInterval=gear.SelfHealInterval,TeamHealInterval=gear.TeamHealInterval,HealthFlat=gear.HealthFlat*2,HealthPercent=gear.HealthPercent*2,DamagePercent=RadiantBonus(gear.DamagePercent),HastePercent=RadiantBonus(gear.HastePercent),Lifesteal=gear.Lifesteal*2,HealPercent=gear.HealPercent*2,MovePercent=gear.MovePercent*2,RangePercent=gear.RangePercent*2,RangeFlat=gear.RangeFlat*2,TeamHealDamageRatio=gear.TeamHealDamageRatio*2,TeamHealPercent=gear.TeamHealPercent*2,AttackHastePerStack=gear.AttackHastePerStack*2};radiant.Description=Describe(radiant);all.Add(radiant);}
+private static void Add(List<GearDef> all,string recipeA,string recipeB,GearDef gear){gear.RecipeA=recipeA;gear.RecipeB=recipeB;gear.Description=Describe(gear);all.Add(gear);var radiant=new GearDef{Id="radiant_"+gear.Id,Name="光明·"+gear.Name,RecipeA=recipeA,RecipeB=recipeB,Radiant=true,Ability=gear.Ability,Effect=gear.Effect,ProcEvery=gear.Id=="throwingaxe"?3:gear.ProcEvery,SelfHealInterval=gear.SelfHealInterval,TeamHealInterval=gear.TeamHealInterval,HealthFlat=gear.HealthFlat*2,HealthPercent=gear.HealthPercent*2,DamagePercent=RadiantBonus(gear.DamagePercent),HastePercent=RadiantBonus(gear.HastePercent),Lifesteal=gear.Lifesteal*2,HealPercent=gear.HealPercent*2,MovePercent=gear.MovePercent*2,RangePercent=gear.RangePercent*2,RangeFlat=gear.RangeFlat*2,TeamHealDamageRatio=gear.TeamHealDamageRatio*2,TeamHealPercent=gear.TeamHealPercent*2,AttackHastePerStack=gear.AttackHastePerStack*2};radiant.Description=Describe(radiant);all.Add(radiant);}
 /// <summary>
 /// Penalties are not doubled: AWP haste -50% and Gatling damage -50% stay at -50% on their radiant
 /// versions, while positive bonuses double.
@@ -89,7 +89,7 @@ public static string[] Split(string id){var gear=Find(id);return gear==null||gea
 /// <summary>
 /// Emblems are filtered out. Returns null when no gear matches the requested kind.
 /// </summary>
-public static string RandomId(System.Random random,bool component,bool radiant=false){if(random==null)throw new ArgumentNullException("random");var all=All.FindAll(x=>x.Component==component&&x.Radiant==radiant&&string.IsNullOrEmpty(x.EmblemTrait));return all.Count>0?all[random.Next(all.Count)].Id:null;}
+public static string RandomId(System.Random random,bool component,bool radiant=false){if(random==null)throw new ArgumentNullException("random");var candidates=All.FindAll(x=>x.Component==component&&x.Radiant==radiant&&string.IsNullOrEmpty(x.EmblemTrait));return candidates.Count>0?candidates[random.Next(candidates.Count)].Id:null;}
 }
 internal static class GearEffects{
 private sealed class Runtime{internal readonly Dictionary<string,float> Clocks=new Dictionary<string,float>();}
@@ -137,11 +137,11 @@ foreach(var target in units)if(target!=null&&target.Unit!=null&&target.Unit.Team
 internal static void Tick(IList<UnitState> units,float delta){
 // Runtime state is created lazily on the first tick of a unit with gear and lives until Reset.
 foreach(var state in units){if(state==null||!Alive(state.Unit)||state.Equipped.Count==0)continue;var runtime=State(state.Unit);
-foreach(var gear0 in state.Equipped){var def=gear0==null?null:GearCatalog.Find(gear0.DefId);if(def==null)continue;
+foreach(var gear in state.Equipped){var def=gear==null?null:GearCatalog.Find(gear.DefId);if(def==null)continue;
 // Clocks are keyed by gear token, so two copies of the same gear keep separate timers. Example: 4%
 // every 2 s on 1000 max health heals 40, and a delta spanning two intervals heals 80 at once.
-if(def.HealPercent>0){string key=gear0.Token+":self";float elapsed;runtime.Clocks.TryGetValue(key,out elapsed);int n=GearRules.IntervalTicks(ref elapsed,delta,def.SelfHealInterval);runtime.Clocks[key]=elapsed;if(n>0)Heal(state.Unit,state.Unit.data.maxHealth*def.HealPercent*n);}
-if(def.TeamHealPercent>0){string key=gear0.Token+":team";float elapsed;runtime.Clocks.TryGetValue(key,out elapsed);int n=GearRules.IntervalTicks(ref elapsed,delta,def.TeamHealInterval);runtime.Clocks[key]=elapsed;if(n>0)foreach(var ally in units)if(ally!=null&&ally.Unit!=null&&ally.Unit.Team==state.Unit.Team&&Alive(ally.Unit))Heal(ally.Unit,ally.Unit.data.maxHealth*def.TeamHealPercent*n);}}}}
+if(def.HealPercent>0){string key=gear.Token+":self";float elapsed;runtime.Clocks.TryGetValue(key,out elapsed);int n=GearRules.IntervalTicks(ref elapsed,delta,def.SelfHealInterval);runtime.Clocks[key]=elapsed;if(n>0)Heal(state.Unit,state.Unit.data.maxHealth*def.HealPercent*n);}
+if(def.TeamHealPercent>0){string key=gear.Token+":team";float elapsed;runtime.Clocks.TryGetValue(key,out elapsed);int n=GearRules.IntervalTicks(ref elapsed,delta,def.TeamHealInterval);runtime.Clocks[key]=elapsed;if(n>0)foreach(var ally in units)if(ally!=null&&ally.Unit!=null&&ally.Unit.Team==state.Unit.Team&&Alive(ally.Unit))Heal(ally.Unit,ally.Unit.data.maxHealth*def.TeamHealPercent*n);}}}}
 
 /// <summary>
 /// The timers move to the replacement unit so heal intervals continue rather than restart.
@@ -196,7 +196,7 @@ public static float Range(float baseRange,IEnumerable<string> gearIds){float fla
 /// The product is computed in double and clamped to float.MaxValue instead of overflowing to
 /// infinity.
 /// </summary>
-public static float HealFromDamage(float actualDamage,float ratio){if(!Finite(actualDamage)||!Finite(ratio)||actualDamage<=0||ratio<=0)return 0;double value=(double)actualDamage*ratio;return value>(double)float.MaxValue?float.MaxValue:(float)value;}
+public static float HealFromDamage(float actualDamage,float ratio){if(!Finite(actualDamage)||!Finite(ratio)||actualDamage<=0||ratio<=0)return 0;double value=(double)actualDamage*ratio;return value>float.MaxValue?float.MaxValue:(float)value;}
 /// <summary>
 /// Returns 0 for dead units or bad input, and never more than the missing health.
 /// </summary>

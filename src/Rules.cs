@@ -26,8 +26,8 @@ namespace TabsTeamfightTactics.Next
         /// the next stage. RunStore.Load checks the same bounds.
         /// </summary>
         public static int[] Advance(int stage, int round)
-        { return round < (stage == 1 ? 3 : 7) ? new[] { stage, round + 1 } : new[] { stage + 1, 1 }; }
-        public static bool IsNeutral(int stage, int round) { return stage == 1 || round == 7; }
+        { return round < (stage == 1 ? 3 : FinaleRules.LastRound) ? new[] { stage, round + 1 } : new[] { stage + 1, 1 }; }
+        public static bool IsNeutral(int stage, int round) { return stage == 1 || round == FinaleRules.LastRound; }
         public static bool NeedAugment(int stage, int round) { return stage >= 1 && stage <= 4 && round == 1; }
         public static bool NeedFreePick(int stage, int round) { return stage >= 2 && round == 4; }
 
@@ -94,7 +94,7 @@ namespace TabsTeamfightTactics.Next
         public static int NormalCampaignBudgetTarget(int stage, int round, long rosterValue)
         {
             stage = Math.Max(2, stage);
-            round = Math.Max(1, Math.Min(7, round));
+            round = Math.Max(1, Math.Min(FinaleRules.LastRound, round));
             long target = 10;
             int[] from = { 2, 5, 8, 12, 20 };
             int[] to = { 5, 8, 12, 20, int.MaxValue };
@@ -137,7 +137,7 @@ namespace TabsTeamfightTactics.Next
         public static int CampaignBudgetTarget(int stage, int round)
         {
             stage = Math.Max(2, stage);
-            round = Math.Max(1, Math.Min(7, round));
+            round = Math.Max(1, Math.Min(FinaleRules.LastRound, round));
             long total = 0;
             for (int prior = 2; prior < Math.Min(stage, 69); prior++)
                 total += 7L * CampaignBudgetStep(prior);
@@ -200,7 +200,7 @@ namespace TabsTeamfightTactics.Next
             };
             double[] weights = new double[9];
             // Levels above 10 reuse the level-10 row, and level 1 and below use the first row.
-            double[] table0 = table[Math.Max(0, Math.Min(9, level - 1))];
+            double[] row = table[Math.Max(0, Math.Min(9, level - 1))];
             double white = WhiteChance(level);
             // Equal 1% floors preserve the existing white fraction while
             // making every displayed shop-order probability positive.
@@ -212,14 +212,14 @@ namespace TabsTeamfightTactics.Next
             double baseRemaining;
             for (int i = 0; i < 8; i++)
             {
-                if (table0[i] <= 0) continue;
+                if (row[i] <= 0) continue;
                 active++;
-                activeWeight += table0[i] - floor;
+                activeWeight += row[i] - floor;
             }
             baseRemaining = Math.Max(0, 1 - white - active * floor);
             for (int i = 0; i < 8; i++)
-                weights[i] = table0[i] > 0
-                    ? floor + baseRemaining * (table0[i] - floor) / activeWeight
+                weights[i] = row[i] > 0
+                    ? floor + baseRemaining * (row[i] - floor) / activeWeight
                     : 0;
             weights[8] = white;
             return weights;
@@ -262,7 +262,7 @@ namespace TabsTeamfightTactics.Next
             if (stage < 5 || count <= 0) return 0;
             // Progress counts rounds from stage 5 round 1 and caps at 56. Example with 9 units:
             // stage 9 round 1 gives 1 + 8×28/56 = 5, and stage 13 round 1 gives all 9.
-            long progress = Math.Max(0L, (stage - 5L) * 7 + Math.Max(1, Math.Min(7, round)) - 1);
+            long progress = Math.Max(0L, (stage - 5L) * 7 + Math.Max(1, Math.Min(FinaleRules.LastRound, round)) - 1);
             return 1 + (int)((count - 1L) * Math.Min(56L, progress) / 56L);
         }
 

@@ -24,7 +24,7 @@ namespace TabsTeamfightTactics.Next
                     // Rejects other versions and an out-of-range level, stage or round. The round
                     // bound matches Rules.Advance.
                     if (run == null || run.Version != 1 || run.Level < 1 || run.Level > 40 ||
-                        run.Stage < 1 || run.Round < 1 || run.Round > (run.Stage == 1 ? 3 : 7)) continue;
+                        run.Stage < 1 || run.Round < 1 || run.Round > (run.Stage == 1 ? 3 : FinaleRules.LastRound)) continue;
                     Inventory.Normalize(run.Roster);
                     return run;
                 } catch (Exception exception) { MainPlugin.Log.LogWarning("Save load failed: " + exception.Message); }

@@ -133,13 +133,13 @@ namespace TabsTeamfightTactics.Next
                 // Reserves the extra price of raising the carry from 1 star to minCarryStars. The
                 // 1-star roster then leaves room for AllocateStars to reach that level. If it
                 // doesn't, the plan is rejected and the next lower star target is tried.
-                decimal value = budget - (CampaignRules.EnemyPrice(carry.Cost, minCarryStars) - CampaignRules.EnemyPrice(carry.Cost, 1));
+                decimal limit = budget - (CampaignRules.EnemyPrice(carry.Cost, minCarryStars) - CampaignRules.EnemyPrice(carry.Cost, 1));
                 var roster = new List<CoreArmyMember> { carry };
                 decimal spent = CampaignRules.EnemyPrice(carry.Cost, 1);
-                if (spent > value) continue;
+                if (spent > limit) continue;
                 while (roster.Count(u => u.Has(primary)) < primaryCount)
                 {
-                    var unit = Best(members.Where(u => u.Has(primary)), roster, carry, value - spent, classThresholds, allowed);
+                    var unit = Best(members.Where(u => u.Has(primary)), roster, carry, limit - spent, classThresholds, allowed);
                     if (unit == null) break;
                     roster.Add(unit);
                     spent += CampaignRules.EnemyPrice(unit.Cost, 1);
@@ -151,8 +151,8 @@ namespace TabsTeamfightTactics.Next
                         var cheer = members.FirstOrDefault(u => u.Cheer);
                         // The cheer unit may be added twice as a duplicate. The stay-flag unit is
                         // added at most once, and only for a non-legacy carry.
-                        for (int i = 0; i < 2 && roster.Count < cap; i++) TryAdd(cheer, roster, ref spent, value, allowed, true);
-                        if (!carry.Has("legacy") && roster.Count < cap) TryAdd(members.FirstOrDefault(u => u.StayFlag), roster, ref spent, value, allowed, false);
+                        for (int i = 0; i < 2 && roster.Count < cap; i++) TryAdd(cheer, roster, ref spent, limit, allowed, true);
+                        if (!carry.Has("legacy") && roster.Count < cap) TryAdd(members.FirstOrDefault(u => u.StayFlag), roster, ref spent, limit, allowed, false);
                     }
                     // Past stage 15, filling continues beyond cap until a carry class activates or
                     // population reaches max.
@@ -160,7 +160,7 @@ namespace TabsTeamfightTactics.Next
                     {
                         // Once the primary target is met, the second clause is false, so only
                         // non-primary units are added here.
-                        var unit = Best(members.Where(u => !u.Has(primary) || roster.Count(r => r.Has(primary)) < primaryCount), roster, carry, value - spent, classThresholds, allowed);
+                        var unit = Best(members.Where(u => !u.Has(primary) || roster.Count(r => r.Has(primary)) < primaryCount), roster, carry, limit - spent, classThresholds, allowed);
                         if (unit == null) break;
                         roster.Add(unit);
                         spent += CampaignRules.EnemyPrice(unit.Cost, 1);

@@ -182,16 +182,16 @@ namespace TabsTeamfightTactics.Next
 
         private bool Initialize()
         {
-            var maskShader = Resources.Load<Material>("Materials/OutlineMask");
-            var fillShader = Resources.Load<Material>("Materials/OutlineFill");
-            if (maskShader == null || fillShader == null || maskShader.shader == null || fillShader.shader == null || !maskShader.shader.isSupported || !fillShader.shader.isSupported)
+            var maskTemplate = Resources.Load<Material>("Materials/OutlineMask");
+            var fillTemplate = Resources.Load<Material>("Materials/OutlineFill");
+            if (maskTemplate == null || fillTemplate == null || maskTemplate.shader == null || fillTemplate.shader == null || !maskTemplate.shader.isSupported || !fillTemplate.shader.isSupported)
             {
                 // Warns once per process, however many units fail.
                 if (!missingMaterialsWarning) { missingMaterialsWarning = true; MainPlugin.Log.LogWarning("Star contour unavailable: native OutlineMask/OutlineFill shaders are missing or unsupported."); }
                 return false;
             }
-            mask = new Material(maskShader) { name = "Tactics star outline mask" };
-            fill = new Material(fillShader) { name = "Tactics star outline fill" };
+            mask = new Material(maskTemplate) { name = "Tactics star outline mask" };
+            fill = new Material(fillTemplate) { name = "Tactics star outline fill" };
             // 8 is CompareFunction.Always, so the mask is written even where the unit is hidden.
             mask.SetFloat("_ZTest", 8f);
             fill.SetFloat("_ZTest", 4f); // LessEqual visibility.
@@ -237,12 +237,12 @@ namespace TabsTeamfightTactics.Next
                 var normals = mesh.normals;
                 if (vertices.Length == normals.Length)
                 {
-                    var expanded = new System.Collections.Generic.Dictionary<Vector3, Vector3>();
+                    var normalSums = new System.Collections.Generic.Dictionary<Vector3, Vector3>();
                     // Normals are averaged over vertices sharing a position, so split hard edges
                     // get one direction. A cube corner with faces (1,0,0), (0,1,0) and (0,0,1)
                     // gets (0.577, 0.577, 0.577).
-                    for (int i = 0; i < vertices.Length; i++) { Vector3 sum; expanded.TryGetValue(vertices[i], out sum); expanded[vertices[i]] = sum + normals[i]; }
-                    for (int i = 0; i < vertices.Length; i++) normals[i] = expanded[vertices[i]].normalized;
+                    for (int i = 0; i < vertices.Length; i++) { Vector3 sum; normalSums.TryGetValue(vertices[i], out sum); normalSums[vertices[i]] = sum + normals[i]; }
+                    for (int i = 0; i < vertices.Length; i++) normals[i] = normalSums[vertices[i]].normalized;
                     mesh.SetUVs(3, new System.Collections.Generic.List<Vector3>(normals));
                 }
             }
@@ -270,7 +270,7 @@ namespace TabsTeamfightTactics.Next
         private void UpdateWidth(Camera renderingCamera)
         {
             if (fill == null || renderingCamera == null || !attached) return;
-            float radius = 0.10f;
+            float farDepth = 0.10f;
             var world = renderingCamera.worldToCameraMatrix;
             foreach (var surface in surfaces)
             {
@@ -278,9 +278,9 @@ namespace TabsTeamfightTactics.Next
                 var bounds = surface.Renderer.bounds;
                 // View-space z points away from the view, so -z is depth. A surface centred 10
                 // units ahead with extents of magnitude 1 gives 11. The floor is 0.10.
-                radius = Mathf.Max(radius, -world.MultiplyPoint3x4(bounds.center).z + bounds.extents.magnitude);
+                farDepth = Mathf.Max(farDepth, -world.MultiplyPoint3x4(bounds.center).z + bounds.extents.magnitude);
             }
-            fill.SetFloat("_OutlineWidth", OutlineWidthRules.ShaderWidth(radius, Mathf.Abs(renderingCamera.projectionMatrix.m11), renderingCamera.pixelHeight, renderingCamera.orthographic));
+            fill.SetFloat("_OutlineWidth", OutlineWidthRules.ShaderWidth(farDepth, Mathf.Abs(renderingCamera.projectionMatrix.m11), renderingCamera.pixelHeight, renderingCamera.orthographic));
         }
 
         private void OnEnable() { if (tier >= 3 && initialized) Attach(); }

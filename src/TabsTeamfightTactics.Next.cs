@@ -148,18 +148,18 @@ namespace TabsTeamfightTactics.Next
             // twice toward one class.
             return build.ToDictionary(p => p.Key, p => p.Value.Distinct().ToArray(), StringComparer.Ordinal);
         }
-        static void Add(Dictionary<string, List<string>> map, string name, string career)
+        static void Add(Dictionary<string, List<string>> map, string name, string classKey)
         {
             string key = Key(name);
             // Creates the list on the first registration of a name and appends on every later one.
-            if (!map.TryGetValue(key, out List<string> careers)) map[key] = careers = new List<string>();
-            careers.Add(career);
+            if (!map.TryGetValue(key, out List<string> classKeys)) map[key] = classKeys = new List<string>();
+            classKeys.Add(classKey);
         }
         public static string[] Resolve(string name)
         {
             // Unknown names give an empty array, never null. The array returned for a known name
             // is the stored one, so callers must not modify it.
-            return Memberships.TryGetValue(Key(name), out string[] careers) ? careers : Array.Empty<string>();
+            return Memberships.TryGetValue(Key(name), out string[] classKeys) ? classKeys : Array.Empty<string>();
         }
         static readonly float[] AssassinSpeedValues = { 0.10f, 0.20f, 0.30f }, AssassinLifestealValues = { 0.10f, 0.20f, 0.25f }, RapidfirePerStackValues = { 0.10f, 0.15f, 0.20f };
         static readonly float[] BrawlerHealthValues = { 0.20f, 0.40f, 1f, 2f, 3.5f }, ArcanistTeamDamageValues = { 0.02f, 0.03f, 0.05f, 0.07f, 0.09f, 0.11f, 0.16f };
