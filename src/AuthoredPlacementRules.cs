@@ -40,29 +40,29 @@ namespace TabsTeamfightTactics.Next
             double cell=radii.Max()*2+2;
             // Each retry starts from scratch and shifts the scan start by a quarter of the spots,
             // e.g. with 8 spots it starts at 0, 2, 4, 6.
-            for(int halo=0;halo<4;halo++)
+            for(int attempt=0;attempt<4;attempt++)
             {
                 int[]assigned=Enumerable.Repeat(-1,radii.Length).ToArray();bool[]taken=new bool[spots.Length];
                 var buckets=new Dictionary<long,List<int>>();bool complete=true;
-                double[]maxLeft=new[]{double.PositiveInfinity,double.PositiveInfinity,double.PositiveInfinity},maxRight=new[]{double.NegativeInfinity,double.NegativeInfinity,double.NegativeInfinity};
+                double[]minLeft=new[]{double.PositiveInfinity,double.PositiveInfinity,double.PositiveInfinity},maxRight=new[]{double.NegativeInfinity,double.NegativeInfinity,double.NegativeInfinity};
                 foreach(int unit in unitOrder)
                 {
                     bool found=false;
                     for(int step=0;step<spots.Length;step++)
                     {
-                        int ordinal=(step+halo*spots.Length/4)%spots.Length;
+                        int ordinal=(step+attempt*spots.Length/4)%spots.Length;
                         int spot=(roles[unit]==0?byLeft:byRight)[ordinal];
                         if(taken[spot]||spots[spot].X<radii[unit])continue;
                         AuthoredSpot candidate=spots[spot];
-                        bool rolePlane=false;
+                        bool crossesRoleBand=false;
                         // Roles stay in separate X bands ordered 0, 1, 2 with a gap of 2 between
                         // them. The infinite starting bounds mean an empty role imposes nothing.
                         for(int role=0;role<3;role++)
                         {
-                            if(role<roles[unit]&&candidate.X-radii[unit]<maxRight[role]+2)rolePlane=true;
-                            if(role>roles[unit]&&candidate.X+radii[unit]>maxLeft[role]-2)rolePlane=true;
+                            if(role<roles[unit]&&candidate.X-radii[unit]<maxRight[role]+2)crossesRoleBand=true;
+                            if(role>roles[unit]&&candidate.X+radii[unit]>minLeft[role]-2)crossesRoleBand=true;
                         }
-                        if(rolePlane)continue;
+                        if(crossesRoleBand)continue;
                         int cx=(int)Math.Floor(candidate.X/cell),cz=(int)Math.Floor(candidate.Z/cell);
                         bool near=false;
                         for(int dx=cx-1;dx<=cx+1&&!near;dx++)
@@ -71,17 +71,17 @@ namespace TabsTeamfightTactics.Next
                             if(!buckets.TryGetValue(Cell(dx,dz),out var peers))continue;
                             foreach(int other in peers)
                             {
-                                AuthoredSpot peer=spots[assigned[other]],other2=candidate;
+                                AuthoredSpot peer=spots[assigned[other]];
                                 double need=radii[unit]+radii[other]+2;
                                 // A box test on each axis, not a circular distance. Both X and Z
                                 // must be closer than the combined radii plus 2 to count as a
                                 // clash.
-                                if(Math.Abs(other2.X-peer.X)<need&&Math.Abs(other2.Z-peer.Z)<need){near=true;break;}
+                                if(Math.Abs(candidate.X-peer.X)<need&&Math.Abs(candidate.Z-peer.Z)<need){near=true;break;}
                             }
                         }
                         if(near)continue;
                         assigned[unit]=spot;taken[spot]=true;
-                        maxLeft[roles[unit]]=Math.Min(maxLeft[roles[unit]],candidate.X-radii[unit]);
+                        minLeft[roles[unit]]=Math.Min(minLeft[roles[unit]],candidate.X-radii[unit]);
                         maxRight[roles[unit]]=Math.Max(maxRight[roles[unit]],candidate.X+radii[unit]);
                         long key=Cell(cx,cz);if(!buckets.TryGetValue(key,out var bucket))buckets.Add(key,bucket=new List<int>());bucket.Add(unit);
                         found=true;break;

@@ -54,7 +54,7 @@ namespace TabsTeamfightTactics.Next
             if (candidates.Count == 0)
             {
                 int index = Enumerable.Range(0, costs.Length).Where(
-                    value => costs[value] > 0 && costs[value] < 999999).OrderBy(value => costs[value]).DefaultIfEmpty(-1).First();
+                    i => costs[i] > 0 && costs[i] < 999999).OrderBy(i => costs[i]).DefaultIfEmpty(-1).First();
                 return index < 0 ? Array.Empty<BossSlot>() : new[] { new BossSlot { Index = index, Stars = 1, Value = Value(costs[index], 1) } };
             }
             // Copies that fit the budget, truncated and capped at MaximumUnits.

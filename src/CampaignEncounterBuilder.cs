@@ -87,7 +87,7 @@ namespace TabsTeamfightTactics.Next
             var eligible = lookup.Values.Where(u => u.ShopEligible).ToArray();
             var classMembers = eligible.Select(u => new CoreArmyMember { Id = u.Id, Cost = u.Cost, Role = NativeCombatRole.Role(u), Factions = u.FactionKeys, Classes = u.ClassKeys, Cheer = u.Blueprint.Entity.Name == "UNIT_SECRET_CHEERLEADER", StayFlag = u.Blueprint.Entity.Name == "UNIT_LEGACY_LEG_BANNER_BEARER_STAY", Stationary = CoreCarryRules.UsesStationarySupport(u.Blueprint.Entity.Name) }).ToArray();
             var classThresholds = ClassRules.Keys.ToDictionary(k => k, k => ClassRules.Thresholds(k));
-            var maximumThreeEnemies = CampaignRules.MaximumThreeEnemyValue(definitions.Values.Select(units => units.Select(u => u.Cost).ToArray()).ToArray());
+            var maximumThreeEnemyValue = CampaignRules.MaximumThreeEnemyValue(definitions.Values.Select(units => units.Select(u => u.Cost).ToArray()).ToArray());
             EncounterSelection best = null; decimal distance = decimal.MaxValue;
             int planned = 0;
             foreach (var level in GameDatabase.Levels)
@@ -97,7 +97,7 @@ namespace TabsTeamfightTactics.Next
                 if (units[carry].HasFaction("legacy") && units.Any(u => u.Id != units[carry].Id && u.HasFaction("legacy"))) continue;
                 var plan = CoreCarryRules.AllocateStars(units.Select(u => u.Cost).ToArray(), carry, target, true);
                 if (plan == null) continue;
-                PromoteLate(units.Select(u => u.Cost).ToArray(), carry, plan, target, maximumThreeEnemies);
+                PromoteLate(units.Select(u => u.Cost).ToArray(), carry, plan, target, maximumThreeEnemyValue);
                 if (!NormalPopulationAllowed(run, units, plan.Stars, carry) || !Allowed(run, units, plan.Stars) || !FactionEncounterRules.AllowsNative(run.Stage, plan.Stars) || FactionEncounterRules.ShouldReplace(run.Stage, plan.Stars)) continue;
                 Consider(new EncounterSelection { Template = level, Units = units, Stars = plan.Stars, CoreIndex = carry, Variant = "native", Value = plan.Value }, target, run.RecentEncounterMaps, ref best, ref distance);
             }
@@ -121,7 +121,7 @@ namespace TabsTeamfightTactics.Next
                         if (army == null) continue;
                         var units = army.Ids.Select(id => lookup[id]).ToArray(); var plan = new CoreCarryPlan { Stars = army.Stars, Value = army.Value };
                         // Generated armies put the carry at index 0.
-                        PromoteLate(units.Select(u => u.Cost).ToArray(), 0, plan, target, maximumThreeEnemies);
+                        PromoteLate(units.Select(u => u.Cost).ToArray(), 0, plan, target, maximumThreeEnemyValue);
                         if (!NormalPopulationAllowed(run, units, plan.Stars, 0)) continue;
                         if (!FactionEncounterRules.IsAvailable(CompositionKey(army.Ids, plan.Stars), run.Stage, true, run.EncounterLastStages, run.EncounterLastCustom)) continue;
                         Consider(new EncounterSelection { Template = template, Units = units, Stars = plan.Stars, Variant = "custom:" + faction, Value = plan.Value, Generated = true }, target, run.RecentEncounterMaps, ref best, ref distance);
@@ -140,17 +140,17 @@ namespace TabsTeamfightTactics.Next
             MainPlugin.Log.LogInfo("Core encounter planning ms=" + totalWatch.ElapsedMilliseconds + " plans=" + planned + " population=" + (best == null ? 0 : best.Units.Length) + " carry=" + (best == null ? "none" : best.Units[best.CoreIndex].Blueprint.Entity.Name));
             return best;
         }
-        private static void PromoteLate(int[] costs, int carry, CoreCarryPlan plan, int target, decimal globalThree)
+        private static void PromoteLate(int[] costs, int carry, CoreCarryPlan plan, int target, decimal globalThreeValue)
         {
             // Runs only once every unit is at 3 stars and the target is above the global
             // three-star value. The carry is promoted first, then the other units in index order.
-            if (plan.Stars.Any(s => s < 3) || target <= globalThree) return;
+            if (plan.Stars.Any(s => s < 3) || target <= globalThreeValue) return;
             var order = new[] { carry }.Concat(Enumerable.Range(0, costs.Length).Where(i => i != carry)).ToArray();
             for (int star = 4; star <= 5; star++)
             {
                 // Five stars require a target above three times the global value (for example, 301
                 // when it is 100) and every unit already at 4 stars.
-                if (star == 5 && (target <= globalThree * 3 || plan.Stars.Any(s => s < 4))) break;
+                if (star == 5 && (target <= globalThreeValue * 3 || plan.Stars.Any(s => s < 4))) break;
                 foreach (var index in order) if (plan.Stars[index] < star)
                 { var added = CampaignRules.EnemyPrice(costs[index], star) - CampaignRules.EnemyPrice(costs[index], star - 1); if (plan.Value + added > target) return; plan.Stars[index] = star; plan.Value += added; }
             }

@@ -54,14 +54,14 @@ namespace TabsTeamfightTactics.Next {
         public static decimal MaximumThreeEnemyValue(int[][] formations) {
             return (formations ?? Array.Empty<int[]>())
                 .Where(formation => formation != null && formation.Length > 0)
-                .Select(formation => formation.Sum(value => EnemyPrice(value, 3)))
+                .Select(formation => formation.Sum(cost => EnemyPrice(cost, 3)))
                 .DefaultIfEmpty(0m).Max();
         }
 
         public static long MaximumThreeValue(int[][] formations) {
             return (formations ?? Array.Empty<int[]>())
                 .Where(formation => formation != null && formation.Length > 0)
-                .Select(formation => formation.Sum(value => Price(value, 3)))
+                .Select(formation => formation.Sum(cost => Price(cost, 3)))
                 .DefaultIfEmpty(0L).Max();
         }
 
@@ -102,7 +102,7 @@ namespace TabsTeamfightTactics.Next {
                     stars[index] = 3;
                 }
                 // A tier is attempted only once every unit holds the tier below it.
-                if ((decimal)target > maximumThreeValue && (shopCurrency || target > 15000) && stars.All(star => star == 3))
+                if (target > maximumThreeValue && (shopCurrency || target > 15000) && stars.All(star => star == 3))
                     Promote(costs, ordered, stars, 4, target, quote, ref value);
                 if ((shopCurrency ? target > maximumThreeValue * 3 : target > 60000) && stars.All(star => star == 4))
                     Promote(costs, ordered, stars, 5, target, quote, ref value);

@@ -46,12 +46,12 @@ namespace TabsTeamfightTactics.Next
 
         public static CorePopulationRange PopulationMinMax(int stage)
         {
-            var level = Math.Max(1, stage);
+            var clampedStage = Math.Max(1, stage);
             // Past stage 10 the minimum stays at 7 and the maximum is twice the stage, e.g. stage
             // 12 gives 7..24; the long product keeps huge stages from overflowing.
-            if (level > 10) return new CorePopulationRange { Min = 7, Max = (int)Math.Min(int.MaxValue, level * 2L) };
+            if (clampedStage > 10) return new CorePopulationRange { Min = 7, Max = (int)Math.Min(int.MaxValue, clampedStage * 2L) };
             // Stages of zero or below count as 1, giving 1..4.
-            return new CorePopulationRange { Min = level, Max = level + 3 };
+            return new CorePopulationRange { Min = clampedStage, Max = clampedStage + 3 };
         }
 
         public static CoreCarryPlan AllocateStars(int[] costs, int carryIndex, decimal budget, bool allowThree)

@@ -117,14 +117,14 @@ namespace TabsTeamfightTactics.Next
                 radii[index] = radius;
             }
             var roles = units.Select(NativeCombatRole.Role).ToArray();
-            var pools = AuthoredMaps();
+            var maps = AuthoredMaps();
             // The seed changes with Serial, so successive encounters in a run can pick different
             // maps.
-            var order = AuthoredPlacementRules.MapOrder(pools.Select(m => m.Id).ToArray(), run.RecentEncounterMaps, run.Seed + run.Serial * 31, run.EncounterMapId);
+            var order = AuthoredPlacementRules.MapOrder(maps.Select(m => m.Id).ToArray(), run.RecentEncounterMaps, run.Seed + run.Serial * 31, run.EncounterMapId);
             for (var orderIndex = 0; orderIndex < order.Length; orderIndex++)
             {
                 var id = order[orderIndex];
-                var map = pools.First(m => m.Id == id);
+                var map = maps.First(m => m.Id == id);
                 var assignment = AuthoredPlacementRules.Assign(radii, map.Points, roles);
                 // A map that cannot fit every footprint is skipped for the next one in order.
                 if (assignment == null) continue;
@@ -145,7 +145,7 @@ namespace TabsTeamfightTactics.Next
                 return new Plan { Anchor = map.Anchor, Units = placed };
             }
             // Fails rather than inventing spots when no map fits the line-up.
-            throw new InvalidOperationException("没有原版地图的已编排敌方落点能容纳当前阵型（" + units.Length + "名，已检查" + pools.Length + "张地图）；没有生成额外坐标。请调整阵型配置。");
+            throw new InvalidOperationException("没有原版地图的已编排敌方落点能容纳当前阵型（" + units.Length + "名，已检查" + maps.Length + "张地图）；没有生成额外坐标。请调整阵型配置。");
         }
 
         internal static float Radius(NativeUnit unit, int stars)
@@ -154,7 +154,7 @@ namespace TabsTeamfightTactics.Next
             var blueprint = unit.Blueprint; var radius = .8f;
             if (blueprint.UnitBase != null)
             {
-                var root = blueprint.UnitBase.transform; var rs = root.lossyScale;
+                var root = blueprint.UnitBase.transform; var rootScale = root.lossyScale;
                 foreach (var collider in blueprint.UnitBase.GetComponentsInChildren<Collider>(true))
                 {
                     if (!collider.enabled || collider.isTrigger) continue;
@@ -171,7 +171,7 @@ namespace TabsTeamfightTactics.Next
                         var point = center + Vector3.Scale(size * .5f, new Vector3((corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1));
                         var local = root.InverseTransformPoint(collider.transform.TransformPoint(point));
                         // Only horizontal x and z extents count toward the footprint.
-                        radius = Mathf.Max(radius, Mathf.Abs(local.x * rs.x), Mathf.Abs(local.z * rs.z));
+                        radius = Mathf.Max(radius, Mathf.Abs(local.x * rootScale.x), Mathf.Abs(local.z * rootScale.z));
                     }
                 }
             }
