@@ -440,8 +440,8 @@ namespace TabsTeamfightTactics.Next
 
         public void RefreshPopulation()
         {
-            var max = Object.FindObjectOfType<MaxUnitsController>();
-            if (max != null) max.Refresh();
+            var maxUnits = Object.FindObjectOfType<MaxUnitsController>();
+            if (maxUnits != null) maxUnits.Refresh();
         }
 
         public void RefreshGold()
@@ -695,11 +695,11 @@ namespace TabsTeamfightTactics.Next
         /// <summary>
         /// The middle of the edge between two of the rect's world corners, in screen points.
         /// </summary>
-        static Vector2 Edge(RectTransform rect, int a, int b)
+        static Vector2 Edge(RectTransform rect, int firstCorner, int secondCorner)
         {
             var corners = new Vector3[4];
             rect.GetWorldCorners(corners);
-            return RectTransformUtility.WorldToScreenPoint(null, (corners[a] + corners[b]) * .5f);
+            return RectTransformUtility.WorldToScreenPoint(null, (corners[firstCorner] + corners[secondCorner]) * .5f);
         }
 
         static readonly System.Reflection.FieldInfo unitRowField = HarmonyLib.AccessTools.Field(typeof(PlacementUI), "unitLayoutGroup");
