@@ -498,7 +498,7 @@ namespace TabsTeamfightTactics.Next {
         void BuildRun(HudModel m) {
             Clear(play.transform);
             // The bottom strip is 310 tall in the vault and 270 otherwise. EquipmentBottom and
-            // BuildTraits use the same two values, so they must change together.
+            // BuildTraits read the same two UiPalette heights.
             float bottomSafe = m.Vault ? UiPalette.VaultShopHeight : UiPalette.NormalShopHeight;
             GameObject bottomBackground = Box("Native gray bottom background", play.transform, new Vector2(.5f, 0), new Vector2(0, (bottomSafe + 8) / 2), new Vector2(0, bottomSafe + 8), new Color(.29f, .32f, .33f));
             RectTransform bottomRect = bottomBackground.GetComponent<RectTransform>();
